@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace WXTextureTools.Application.FirstBundle
+{
+    class JSON_SlimConfItem {
+        public string name;
+        public List<string> md5 = new List<string>();
+    }
+}

@@ -1,0 +1,68 @@
+using System;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace WXTextureTools.Application.PhotoOutput
+{
+    class PhotoOutHandler
+    {
+        public byte[] rawData;
+
+        public int width;
+
+        public int height;
+
+        public PhotoOutHandler(byte[] rawData, int width, int height)
+        {
+            this.rawData = rawData;
+            this.width = width;
+            this.height = height;
+        }
+
+        public void writeDisk(string path)
+        {
+            if (System.IO.File.Exists(path))
+            {
+                System.IO.File.Delete(path);
+            }
+            PhotoOutHandler.SaveBgra32ToPng(this.rawData, this.width, this.height, path);
+        }
+
+        public static PhotoOutHandler SRGBToLinear(PhotoOutHandler h)
+        {
+            byte[] array = h.rawData;
+            byte[] array2 = new byte[array.Length];
+            for (int i = 0; i < array2.Length; i++)
+            {
+                array2[i] = PhotoOutHandler.SRGBToLinearCal(array[i]);
+            }
+            return new PhotoOutHandler(array2, h.width, h.height);
+        }
+
+        private static byte SRGBToLinearCal(byte c0)
+        {
+            double num = (double)c0 / 255.0;
+            // 参照Unity代码：Texture2D.SRGBToLinear
+            if (num < 0.04045)
+            {
+                return Convert.ToByte(num * 0.0773993808 * 255.0);
+            }
+            return Convert.ToByte(Math.Pow(num * 0.9478672986 + 0.0521327014, 2.4) * 255.0);
+        }
+
+        private static void SaveBgra32ToPng(byte[] bgraData, int width, int height, string filePath)
+        {
+            Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            Rectangle rect = new Rectangle(0, 0, width, height);
+            BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.WriteOnly, bitmap.PixelFormat);
+            IntPtr scan = bitmapData.Scan0;
+            int num = System.Math.Abs(bitmapData.Stride) * height;
+            Marshal.Copy(bgraData, 0, scan, num);
+            bitmap.UnlockBits(bitmapData);
+            bitmap.Save(filePath, ImageFormat.Png);
+            bitmap.Dispose();
+        }
+    }
+}
