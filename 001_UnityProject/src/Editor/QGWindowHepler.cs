@@ -227,7 +227,10 @@ namespace QGMiniGameCore
                 lastUpdateName = "useSdk";
             }
 
-            qgConfig.useBrotli = QGSettingsHelperInterface.helper.IsUseBrotli();
+            if (QGSettingsHelperInterface.helper.IsUseBrotli() != qgConfig.useBrotli) {
+                qgConfig.useBrotli = QGSettingsHelperInterface.helper.IsUseBrotli();
+                lastUpdateName = "useBrotli";
+            }
 
             if (QGSettingsHelperInterface.helper.GetUsTargetBgType() != qgConfig.usTargetBgType) {
                 qgConfig.usTargetBgType = QGSettingsHelperInterface.helper.GetUsTargetBgType();

@@ -143,6 +143,7 @@ namespace WXTextureTools.Application.AppCmdExec
 
             if (this.onlyAstc)
             {
+                record.colorSpace = colorSpace;
                 lock (this.textureConvertRecord)
                 {
                     this.textureConvertRecord.setRecord(record);
@@ -216,6 +217,7 @@ namespace WXTextureTools.Application.AppCmdExec
                 }
             }
 
+            record.colorSpace = colorSpace;
             lock (this.textureConvertRecord)
             {
                 this.textureConvertRecord.setRecord(record);

@@ -300,6 +300,7 @@ namespace WXTextureTools.Application.AppCmdExec
 
                 // --结果输出
                 string outPath = outDir + file.Substring(sourceDir.Length);
+                Utils.CheckDir(Path.GetDirectoryName(outPath));
                 firstBundle.join(outPath);
 
                 bundlePicRecord.recordFileDone(firstBundle);//记录为已处理
@@ -437,14 +438,14 @@ namespace WXTextureTools.Application.AppCmdExec
                     surplus += abTaskQueue2.Count;
                 }
 
+                UnityBridgeHandler.ProgressMessage(total - surplus, total,currentFile);//更新输出信息
+
                 if (finishThread == MAXTHREAD)
                 {
                     //子线程执行完成
                     Done();
                     break;
                 }
-
-                UnityBridgeHandler.ProgressMessage(total - surplus, total,currentFile);//更新输出信息
 
                 Thread.Sleep(300);
             }

@@ -1,0 +1,1 @@
+// Blank placeholder of vivo's qg.texturemin.webgl2.jslib (texture-min WebGL plug-in); SettingQGTextureMinJSLib enables the one for the platform.

@@ -1,0 +1,40 @@
+// Plain stand-in of ZXing's Unity binding (the served ZXing.Net netstandard2.0 build has no non-generic
+// BarcodeWriter): a BarcodeWriter<Color32[]> whose renderer turns the BitMatrix into black and white pixels.
+using UnityEngine;
+using ZXing.Common;
+using ZXing.Rendering;
+
+namespace ZXing
+{
+    public class BarcodeWriter : BarcodeWriter<Color32[]>
+    {
+        public BarcodeWriter()
+        {
+            Renderer = new Color32Renderer();
+        }
+    }
+}
+
+namespace ZXing.Rendering
+{
+    // Rows of matrix.Width pixels, the matrix's row 0 first (index = y * width + x).
+    public class Color32Renderer : IBarcodeRenderer<Color32[]>
+    {
+        public Color32 Foreground = new Color32(0, 0, 0, 255);
+        public Color32 Background = new Color32(255, 255, 255, 255);
+
+        public Color32[] Render(BitMatrix matrix, BarcodeFormat format, string content)
+        {
+            return Render(matrix, format, content, null);
+        }
+
+        public Color32[] Render(BitMatrix matrix, BarcodeFormat format, string content, EncodingOptions options)
+        {
+            var pixels = new Color32[matrix.Width * matrix.Height];
+            for (int y = 0; y < matrix.Height; y++)
+                for (int x = 0; x < matrix.Width; x++)
+                    pixels[y * matrix.Width + x] = matrix[x, y] ? Foreground : Background;
+            return pixels;
+        }
+    }
+}

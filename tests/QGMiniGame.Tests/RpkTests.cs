@@ -1,0 +1,94 @@
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Reflection;
+using QGMiniGameCore;
+using UnityEditor;
+using UnityEngine;
+using Xunit;
+using ZXing;
+
+namespace QGMiniGame.Tests
+{
+    // 仅构建rpk, 运行 and the batch build: the rpk packed and served by mg-service's stand-in (stubs/ on PATH).
+    [Collection("unity")]
+    public class RpkTests
+    {
+        [Theory]
+        [InlineData(false, "com.test.unitygame.debug.rpk")]
+        [InlineData(true, "com.test.unitygame.signed.rpk")]
+        public void BuildRpkOnlyPacksTheProject(bool releaseSign, string rpkName)
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                var config = ConvertTests.NewConfig(project);
+                config.useReleaseSign = releaseSign;
+                ConvertTests.Convert(config);
+                string vivo = config.GetVivoWebGlPath();
+                Directory.Delete(Path.Combine(vivo, "dist"), true);
+
+                EditorHost.DrawFrame(press: "仅构建rpk");
+                string frame = ConvertTests.PumpUntil("rpk构建成功");
+                Assert.Contains(Path.Combine(vivo, "dist"), frame);
+                Assert.Contains(releaseSign ? "mg-service release" : "mg-service build", project.Out.ToString());
+
+                string[] files = Directory.GetFiles(vivo, "*", SearchOption.AllDirectories)
+                    .Where(f => !f.StartsWith(Path.Combine(vivo, "dist"))).Select(f => f.Substring(vivo.Length + 1)).OrderBy(f => f).ToArray();
+                Assert.Contains(Path.Combine("src", "manifest.json"), files);
+                using (ZipArchive rpk = ZipFile.OpenRead(Path.Combine(vivo, "dist", rpkName)))
+                    Assert.Equal(files, rpk.Entries.Select(e => e.FullName).OrderBy(f => f));
+            }
+        }
+
+        [Fact]
+        public void RunServesRpkAndShowsItsQrCode()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                typeof(QGWindowHepler).GetField("qrCodeTexture", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+                ConvertTests.Convert(ConvertTests.NewConfig(project));
+
+                EditorHost.DrawFrame(press: "运行");
+                string frame = ConvertTests.PumpUntil("Texture: 256x256");
+                string url = QGGameTools.GetEditorConfig().qrUrl;
+                Assert.Matches(@"^http://127\.0\.0\.1:\d+/com\.test\.unitygame\.debug\.rpk$", url);
+                Assert.Contains("二维码对应地址如下：", frame);
+                Assert.Contains(url, frame);
+
+                var texture = (Texture2D)typeof(QGWindowHepler).GetField("qrCodeTexture", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+                byte[] rgba = texture.GetPixels32().SelectMany(c => new[] { c.r, c.g, c.b, c.a }).ToArray();
+                var source = new RGBLuminanceSource(rgba, texture.width, texture.height, RGBLuminanceSource.BitmapFormat.RGBA32);
+                Assert.Equal(url, new BarcodeReaderGeneric().Decode(source).Text);
+
+                frame = EditorHost.DrawFrame(press: "运行");
+                Assert.Contains("[Notification] 已运行，无需重复启动服务!!!", frame);
+            }
+        }
+
+        [Fact]
+        public void BatchBuildMakesTheRpk()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                ConvertTests.UseMgService();
+                var config = ConvertTests.NewConfig(project);
+                QGGameTools.SaveEditorConfigLocal(config);
+
+                EditorHost.ExecuteMethod("QGMiniGameCore.QGMiniGameWindow.BuildCMD");
+                string rpk = Path.Combine(config.GetVivoWebGlPath(), "dist", "com.test.unitygame.debug.rpk");
+                for (int i = 0; i < 200 && !File.Exists(rpk); i++)
+                    EditorHost.Pump(0.1);
+                Assert.True(File.Exists(rpk), project.Out.ToString());
+                Assert.Contains("\"package\":\"com.test.unitygame\"", File.ReadAllText(Path.Combine(config.GetVivoWebGlPath(), "src", "manifest.json")));
+            }
+        }
+
+        [Fact]
+        public void GetUrlFromLogFindsTheAddress()
+        {
+            var command = new QGCommand();
+            Assert.Equal("http://127.0.0.1:8080/com.a.debug.rpk", command.GetUrlFromLog("服务地址: http://127.0.0.1:8080/com.a.debug.rpk"));
+            Assert.Equal("", command.GetUrlFromLog("服务地址: 启动中"));
+        }
+    }
+}

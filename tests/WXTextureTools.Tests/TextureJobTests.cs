@@ -1,0 +1,184 @@
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using Xunit;
+
+namespace WXTextureTools.Tests
+{
+    /// <summary>The texture jobs of WXTextureTools on the sample WebGL build (stubs/sample).</summary>
+    public class TextureJobTests
+    {
+        static string Png(string dir, int width, string name) => Path.Combine(dir, "out", "Assets", "Textures", "png", width.ToString(), name + ".png");
+
+        [Fact]
+        public void TextExportsEachTextureAndRewritesTheBuild()
+        {
+            string dir = Tool.NewDir();
+            Run run = Tool.Export(dir);
+            Assert.Equal(0, run.Code);
+            Assert.True(run.Has("[PROGRESS]"));
+            Assert.Equal("200", run.Done);
+            // the 6x4 texture and the readable one are left as they are
+            Assert.Contains(run.Lines, l => l.StartsWith("[LOG]Error:") && l.Contains("[odd]"));
+            Assert.Contains(run.Lines, l => l.StartsWith("[LOG]Warn:") && l.Contains("[icon]"));
+            Assert.Equal(File.ReadAllBytes(dir + "/webgl/StreamingAssets/ui.bundle"), File.ReadAllBytes(dir + "/out/StreamingAssets/ui.bundle"));
+            // rows as Unity stores them: hero's bottom row (yellow) comes first
+            using (var hero = new Bitmap(Png(dir, 4, "hero.99c4ec3e")))
+            {
+                Assert.Equal(Color.FromArgb(255, 255, 255, 0), hero.GetPixel(0, 0));
+                Assert.Equal(Color.FromArgb(255, 255, 0, 0), hero.GetPixel(3, 3));
+            }
+            Assert.True(File.Exists(Png(dir, 8, "sky.37f96e51")));
+            Assert.True(File.Exists(Png(dir, 4, "default_tex.077f9ddd")));
+            string record = File.ReadAllText(dir + "/data/DEALSFILERECORD.json");
+            Assert.Contains("\"name\":\"hero.99c4ec3e\"", record);
+            Assert.Contains("ui.bundle", record);
+            // the rewritten first data file holds name references, not pixels
+            Run read = Tool.Exec("-option=readerFB", "-fbPath=" + Tool.FirstData(dir, "out"), "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.Equal(3, read.Lines.Count(l => l == "format: ETC_RGB4"));
+        }
+
+        [Fact]
+        public void LinearColourSpaceAlsoWritesLinearPngs()
+        {
+            string dir = Tool.NewDir();
+            Tool.Export(dir, "-colorSpace=Linear");
+            Assert.True(File.Exists(dir + "/out/Assets/Textures/lpng/4/hero.99c4ec3e.png"));
+            Assert.True(File.Exists(Png(dir, 4, "hero.99c4ec3e")));
+        }
+
+        [Fact]
+        public void ARecordedBundleIsLeftAloneUnlessForced()
+        {
+            string dir = Tool.NewDir();
+            Tool.Export(dir);
+            string outBundle = dir + "/out/StreamingAssets/ui.bundle";
+            File.WriteAllText(outBundle, "edited");
+            Tool.Export(dir);
+            Assert.Equal("edited", File.ReadAllText(outBundle));
+            Tool.Export(dir, "-force=true");
+            Assert.Equal(File.ReadAllBytes(dir + "/webgl/StreamingAssets/ui.bundle"), File.ReadAllBytes(outBundle));
+        }
+
+        [Fact]
+        public void ConfFileForcesTheAstcBlockSizeIntoTheNames()
+        {
+            string dir = Tool.NewDir();
+            Directory.CreateDirectory(dir + "/data");
+            File.WriteAllText(dir + "/data/wxAssetsTools.conf", "astcForceBlockSize = 6x6\ntextureNameLowercase = true\n");
+            Tool.Export(dir);
+            // the block size joins the texture's hash, so the name changes with it
+            Assert.Contains("\"name\":\"hero.91e37363\",\"astc\":\"6x6\"", File.ReadAllText(dir + "/data/DEALSFILERECORD.json").Replace("\"width\":4,\"height\":4,", ""));
+            Assert.True(File.Exists(Png(dir, 4, "hero.91e37363")));
+        }
+
+        [Fact]
+        public void AssetListInfoListsTheBundles()
+        {
+            string dir = Tool.NewDir();
+            Run run = Tool.Exec("-option=text", "-do=assetListInfo", "-sourceDir=" + dir + "/webgl");
+            Assert.Equal(new[] { dir + "/webgl/StreamingAssets/ui.bundle" }, run.BigMsg.Split('\n'));
+        }
+
+        [Fact]
+        public void FbSlimsAndDropsTheMetadata()
+        {
+            string dir = Tool.NewDir();
+            Directory.CreateDirectory(dir + "/fb");
+            string source = Tool.FirstData(dir);
+            Run run = Tool.Exec("-option=fb", "-do=slim&delmetadata", "-sourcePath=" + source, "-outDir=" + dir + "/fb",
+                "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data", "-slimConfPath=" + Tool.Root + "/stubs/sample/slim.json");
+            string[] msg = run.BigMsg.Split('\n');
+            string slimmed = dir + "/fb/game.webgl.data.unityweb.bin.txt";
+            Assert.Equal(new[] { slimmed, new FileInfo(source).Length.ToString(), new FileInfo(slimmed).Length.ToString() }, msg);
+            Assert.True(new FileInfo(slimmed).Length < new FileInfo(source).Length);
+            Run read = Tool.Exec("-option=readerFB", "-fbPath=" + slimmed, "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            // sky and default_tex are named in slim.json, hero is not
+            Assert.Equal(new[] { "format: ETC_RGB4", "format: RGBA32", "format: ETC_RGB4" }, read.Lines.Where(l => l.StartsWith("format:")));
+        }
+
+        [Fact]
+        public void FbSlimFollowsTheDataFolderListFirst()
+        {
+            string dir = Tool.NewDir();
+            Directory.CreateDirectory(dir + "/fb");
+            Directory.CreateDirectory(dir + "/data");
+            File.WriteAllText(dir + "/data/fbslimConfig.txt", "!a comment\nhero.99c4ec3e\n");
+            Tool.Exec("-option=fb", "-do=slim", "-sourceDir=" + dir + "/webgl", "-outDir=" + dir + "/fb",
+                "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data", "-slimConfPath=" + Tool.Root + "/stubs/sample/slim.json");
+            Run read = Tool.Exec("-option=readerFB", "-fbPath=" + dir + "/fb/game.webgl.data.unityweb.bin.txt", "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.Equal(new[] { "format: RGB24", "format: ETC_RGB4", "format: RGBA32" }, read.Lines.Where(l => l.StartsWith("format:")));
+        }
+
+        [Theory]
+        [InlineData("-do=bad")]
+        [InlineData("-do=slim")]
+        public void FbRefusesABadDoOrAMissingSlimConf(string doValue)
+        {
+            string dir = Tool.NewDir();
+            Run run = Tool.Exec("-option=fb", doValue, "-sourceDir=" + dir + "/webgl", "-outDir=" + dir, "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.NotEqual(0, run.Code);
+            Assert.NotNull(run.Error);
+        }
+
+        [Fact]
+        public void FbDecompressExportsEveryTextureOfTheFirstDataFile()
+        {
+            string dir = Tool.NewDir();
+            Run run = Tool.Exec("-option=fbDecompress", "-sourceDir=" + dir + "/webgl", "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.Equal(dir + "/data/FIRSTBUNDLETEXTURES.json", run.Done);
+            Assert.Contains("sky.37f96e51", File.ReadAllText(run.Done));
+            using (var sky = new Bitmap(dir + "/data/firstBundleTextures/png/8/sky.37f96e51.png"))
+            {
+                Assert.Equal(new Size(8, 4), sky.Size);
+            }
+            Assert.True(File.Exists(dir + "/data/firstBundleTextures/png/4/default_tex.077f9ddd.png"));
+        }
+
+        [Fact]
+        public void ReadersPrintTextureInfoAndRefuseOtherFiles()
+        {
+            string dir = Tool.NewDir();
+            string bundle = dir + "/webgl/StreamingAssets/ui.bundle";
+            Run ab = Tool.Exec("-option=readerAB", "-abPath=" + bundle, "-classDataPath=" + Tool.ClassData);
+            Assert.Equal(new[] { "图片：odd", "w:6 h:4", "format: RGBA32" }, ab.Lines.Skip(1).Take(3));
+            Assert.Contains("图片icon为readable", ab.Lines);
+            Run fb = Tool.Exec("-option=readerFB", "-fbPath=" + Tool.FirstData(dir), "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data", "-infoPath=" + dir + "/info/list.json");
+            Assert.Contains("w:8 h:4", fb.Lines);
+            Assert.Contains("{\"name\":\"hero\",\"width\":4,\"height\":4,\"md5\":\"", File.ReadAllText(dir + "/info/list.json"));
+            Assert.NotNull(Tool.Exec("-option=readerAB", "-abPath=" + Tool.FirstData(dir), "-classDataPath=" + Tool.ClassData).Error);
+            Assert.NotNull(Tool.Exec("-option=readerFB", "-fbPath=" + bundle, "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data").Error);
+        }
+
+        [Fact]
+        public void IgnoreExportsTheHoldingFilesAgainWithThatTextureKept()
+        {
+            string dir = Tool.NewDir();
+            Tool.Export(dir);
+            // '!' lines name what is not ignored, '@' a texture, a plain line a bundle to copy unchanged
+            File.WriteAllText(dir + "/data/bundlerIgnore.txt", "@hero.99c4ec3e\n@!sky.37f96e51\n" + dir + "/webgl/StreamingAssets/ui.bundle\n");
+            File.WriteAllText(dir + "/out/StreamingAssets/ui.bundle", "edited");
+            Run run = Tool.Exec("-option=ignore", "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.Equal("200", run.Done);
+            Run read = Tool.Exec("-option=readerFB", "-fbPath=" + Tool.FirstData(dir, "out"), "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.Equal(new[] { "format: ETC_RGB4", "format: RGBA32", "format: ETC_RGB4" }, read.Lines.Where(l => l.StartsWith("format:")));
+            Assert.Equal(File.ReadAllBytes(dir + "/webgl/StreamingAssets/ui.bundle"), File.ReadAllBytes(dir + "/out/StreamingAssets/ui.bundle"));
+        }
+
+        [Fact]
+        public void MirrorFlipsThePngTopToBottom()
+        {
+            string dir = Tool.NewDir();
+            Tool.Export(dir);
+            string flipped = dir + "/flipped.png";
+            Run run = Tool.Exec("-option=mirror", "-inPath=" + Png(dir, 4, "hero.99c4ec3e"), "-outPath=" + flipped, "-dataDir=" + dir + "/data");
+            Assert.Equal(flipped, run.Done);
+            using (var bmp = new Bitmap(flipped))
+            {
+                Assert.Equal(Color.FromArgb(255, 255, 255, 0), bmp.GetPixel(0, 3));
+                Assert.Equal(Color.FromArgb(255, 255, 0, 0), bmp.GetPixel(0, 0));
+            }
+            Assert.NotNull(Tool.Exec("-option=mirror", "-outPath=" + flipped, "-dataDir=" + dir + "/data").Error);
+        }
+    }
+}
