@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -37,6 +38,29 @@ namespace QGMiniGame.Tests
                 Assert.Contains(Path.Combine("src", "manifest.json"), files);
                 using (ZipArchive rpk = ZipFile.OpenRead(Path.Combine(vivo, "dist", rpkName)))
                     Assert.Equal(files, rpk.Entries.Select(e => e.FullName).OrderBy(f => f));
+            }
+        }
+
+        [Fact]
+        public void BuildRpkWithoutMgServiceLogsTheFailure()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                ConvertTests.Convert(ConvertTests.NewConfig(project));
+                string path = Environment.GetEnvironmentVariable("PATH");
+                string stubs = Path.Combine(UnityProjectCopy.FindRepo(), "stubs");
+                Environment.SetEnvironmentVariable("PATH", string.Join(":", path.Split(':').Where(p => p != stubs)));
+                try
+                {
+                    EditorHost.DrawFrame(press: "仅构建rpk");
+                    for (int i = 0; i < 100 && !project.Out.ToString().Contains("[Error] >>>"); i++)
+                        EditorHost.Pump(0.1);
+                    Assert.Matches(@"\[Error\] >>>.*mg-service.*not found", project.Out.ToString());
+                }
+                finally
+                {
+                    Environment.SetEnvironmentVariable("PATH", path);
+                }
             }
         }
 
