@@ -22,7 +22,6 @@ namespace UnityEditor.Build.Reporting
     public struct BuildSummary
     {
         public BuildResult result;
-        public string outputPath;
     }
 
     public class BuildReport
@@ -66,8 +65,6 @@ namespace UnityEditor
     {
         public string path;
         public bool enabled;
-        public EditorBuildSettingsScene() { }
-        public EditorBuildSettingsScene(string path, bool enabled) { this.path = path; this.enabled = enabled; }
     }
 
     public static class EditorBuildSettings
@@ -75,27 +72,11 @@ namespace UnityEditor
         public static EditorBuildSettingsScene[] scenes = new EditorBuildSettingsScene[0];
     }
 
-    public struct BuildPlayerOptions
-    {
-        public string[] scenes;
-        public string locationPathName;
-        public BuildTargetGroup targetGroup;
-        public BuildTarget target;
-        public BuildOptions options;
-    }
-
     public static class BuildPipeline
     {
-        public static BuildReport BuildPlayer(BuildPlayerOptions buildPlayerOptions)
-        {
-            BuildPlayerOptions o = buildPlayerOptions;
-            return BuildPlayer(o.scenes, o.locationPathName, o.target, o.options);
-        }
-
         public static BuildReport BuildPlayer(string[] levels, string locationPathName, BuildTarget target, BuildOptions options)
         {
             var report = new BuildReport();
-            report.summary.outputPath = locationPathName;
             if (target != BuildTarget.WebGL || string.IsNullOrEmpty(locationPathName))
             {
                 UnityEngine.Debug.LogError("Build failed: the Unity editor stand-in builds WebGL placeholders only");
@@ -129,7 +110,6 @@ namespace UnityEditor
         static Dictionary<BuildTarget, bool> useDefaultGraphicsAPIs;
 
         public static ColorSpace colorSpace { get; set; }
-        public static string companyName { get; set; }
 
         // By default the name of the Unity project's folder (the working directory).
         public static string productName
@@ -155,7 +135,6 @@ namespace UnityEditor
         internal static void Reset()
         {
             _productName = null;
-            companyName = "DefaultCompany";
             colorSpace = ColorSpace.Gamma;
             graphicsAPIs = new Dictionary<BuildTarget, GraphicsDeviceType[]>();
             useDefaultGraphicsAPIs = new Dictionary<BuildTarget, bool>();

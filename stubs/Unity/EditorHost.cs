@@ -47,8 +47,7 @@ namespace UnityEditor
             {
                 foreach (MethodInfo m in type.GetMethods(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic))
                     foreach (MenuItemAttribute item in m.GetCustomAttributes<MenuItemAttribute>())
-                        if (!item.validate)
-                            menuItems[item.menuItem] = m;
+                        menuItems[item.menuItem] = m;
             }
             foreach (Type type in plugin.GetTypes())
                 if (type.IsDefined(typeof(InitializeOnLoadAttribute), false))

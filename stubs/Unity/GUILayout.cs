@@ -17,8 +17,13 @@ namespace UnityEngine
         {
             // "caption#n" presses the n-th button with that caption
             int hash = press == null ? -1 : press.LastIndexOf('#');
-            pressSkip = hash > 0 && int.TryParse(press.Substring(hash + 1), out int n) ? n - 1 : 0;
-            Frame.press = pressSkip > 0 || (hash > 0 && press.Substring(hash + 1) == "1") ? press.Substring(0, hash) : press;
+            pressSkip = 0;
+            if (hash > 0 && int.TryParse(press.Substring(hash + 1), out int n))
+            {
+                press = press.Substring(0, hash);
+                pressSkip = n - 1;
+            }
+            Frame.press = press;
             Frame.editLabel = editLabel;
             Frame.editValue = editValue;
             Pressed = Edited = false;
@@ -76,24 +81,16 @@ namespace UnityEngine
         public static void Label(string text, params GUILayoutOption[] options) { Frame.Label(text); }
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { Frame.Label(text); }
         public static void Label(GUIContent content, params GUILayoutOption[] options) { Frame.Label(content.text); }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { Frame.Label(content.text); }
         public static void Label(Texture image, params GUILayoutOption[] options)
         {
             EditorHost.WriteLine(image == null ? "Texture: none" : "Texture: " + image.width + "x" + image.height);
         }
 
         public static string TextField(string text, params GUILayoutOption[] options) { return Frame.Text("Field", null, text); }
-        public static string TextArea(string text, params GUILayoutOption[] options) { return Frame.Text("TextArea", null, text); }
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { return Frame.Toggle("Toggle", text, value); }
 
         public static void FlexibleSpace() { }
-        public static void Space(float pixels) { }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
-        public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void EndVertical() { }
 
         public static GUILayoutOption Width(float width) { return new GUILayoutOption(); }
         public static GUILayoutOption Height(float height) { return new GUILayoutOption(); }

@@ -51,10 +51,6 @@ namespace UnityEditor
     {
         public static void LabelField(string label, params GUILayoutOption[] options) { Frame.Label(label); }
         public static void LabelField(string label, GUIStyle style, params GUILayoutOption[] options) { Frame.Label(label); }
-        public static void LabelField(string label, string label2, params GUILayoutOption[] options)
-        {
-            Frame.Label(string.IsNullOrEmpty(label2) ? label : label + " " + label2);
-        }
 
         public static string TextField(string text, params GUILayoutOption[] options) { return Frame.Text("Field", null, text); }
         public static string TextField(string label, string text, params GUILayoutOption[] options) { return Frame.Text("Field", label, text); }
@@ -75,15 +71,6 @@ namespace UnityEditor
                 i => (i >= 0 && i < displayedOptions.Length ? displayedOptions[i] : i.ToString()) + " (" + string.Join("|", displayedOptions) + ")");
         }
 
-        // The edit value is the enum member's name.
-        public static Enum EnumPopup(string label, Enum selected, params GUILayoutOption[] options)
-        {
-            Type type = selected.GetType();
-            return Frame.Field("Popup", label, selected,
-                s => (Enum)Enum.Parse(type, s.Trim(), true),
-                e => e + " (" + string.Join("|", Enum.GetNames(type)) + ")");
-        }
-
         public static bool Foldout(bool foldout, string content) { return Frame.Toggle("Foldout", content, foldout); }
 
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) { return scrollPosition; }
@@ -91,7 +78,6 @@ namespace UnityEditor
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndHorizontal() { }
-        public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
         public static void EndVertical() { }
         public static void Space() { }
@@ -104,7 +90,6 @@ namespace UnityEditor
 
     public static class EditorStyles
     {
-        public static GUIStyle label = "label";
         public static GUIStyle boldLabel = "boldLabel";
         public static GUIStyle wordWrappedLabel = new GUIStyle { name = "wordWrappedLabel", wordWrap = true };
     }
@@ -143,15 +128,6 @@ namespace UnityEditor
     public sealed class MenuItemAttribute : Attribute
     {
         public string menuItem;
-        public bool validate;
-        public int priority;
-        public MenuItemAttribute(string itemName) : this(itemName, false, 1000) { }
-        public MenuItemAttribute(string itemName, bool isValidateFunction) : this(itemName, isValidateFunction, 1000) { }
-        public MenuItemAttribute(string itemName, bool isValidateFunction, int priority)
-        {
-            menuItem = itemName;
-            validate = isValidateFunction;
-            this.priority = priority;
-        }
+        public MenuItemAttribute(string itemName) { menuItem = itemName; }
     }
 }

@@ -125,7 +125,6 @@ namespace UnityEngine
         public string name;
         public bool wordWrap;
         public GUIStyle() { }
-        public GUIStyle(GUIStyle other) { name = other.name; wordWrap = other.wordWrap; }
         public static implicit operator GUIStyle(string name) { return new GUIStyle { name = name }; }
     }
 

@@ -10,8 +10,8 @@ namespace QGMiniGameCore
         public string environment = "";
         public string version = "";
         public VivoConfig vivoConfig = new VivoConfig();
-        public OppoConfig oppoConfig = new OppoConfig();
-        public MiConfig miConfig = new MiConfig();
+        public ClientConfig oppoConfig = new ClientConfig();
+        public ClientConfig miConfig = new ClientConfig();
         public HonorConfig honorConfig = new HonorConfig();
         public SdkAdInfoConfig sdkAdInfoConfig = new SdkAdInfoConfig();
     }
@@ -25,14 +25,8 @@ namespace QGMiniGameCore
         public string sdkPayUrl = "";
     }
 
-    public class OppoConfig
-    {
-        public string appid = "";
-        public string version = "";
-        public string sdkPayUrl = "";
-    }
-
-    public class MiConfig
+    // OPPO 与小米客户端的配置
+    public class ClientConfig
     {
         public string appid = "";
         public string version = "";

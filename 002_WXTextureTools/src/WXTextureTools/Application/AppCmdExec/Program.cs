@@ -15,7 +15,6 @@ namespace WXTextureTools.Application.AppCmdExec
     {
         static int Main(string[] args)
         {
-            Console.OutputEncoding = new UTF8Encoding(false);
             Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true });
 
             // 工作线程中的异常同样以一行错误应答结束

@@ -89,7 +89,7 @@ namespace WXTextureTools.Application.utils
             foreach (string file in Directory.GetFiles(dir, "*", SearchOption.AllDirectories))
             {
                 bool ignore = false;
-                foreach (string rule in ignoreRules ?? new string[0])
+                foreach (string rule in ignoreRules)
                 {
                     if (Regex.IsMatch(file, rule))
                     {
