@@ -1,6 +1,9 @@
 // Plain stand-in for AssetsTools.NET.Texture (not served by any registry): a Texture2D's fields (see the
-// format comment in AssetsTools.cs) and the decoding of the uncompressed formats to BGRA32.
+// format comment in AssetsTools.cs) and the decoding of the uncompressed formats and of DXT1 / DXT5 (handed on to
+// BCnEncoder.Net's decoder) to BGRA32.
 using System;
+using BCnEncoder.Decoder;
+using BCnEncoder.Shared;
 using AssetsTools.NET.Extra;
 
 namespace AssetsTools.NET.Texture
@@ -59,6 +62,8 @@ namespace AssetsTools.NET.Texture
                 case TextureFormat.ARGB32: order = new[] { 3, 2, 1, 0 }; break;
                 case TextureFormat.BGRA32: order = new[] { 0, 1, 2, 3 }; break;
                 case TextureFormat.RGB24: order = new[] { 2, 1, 0, -1 }; bpp = 3; break;
+                case TextureFormat.DXT1: return decodeBlocks(CompressionFormat.Bc1);
+                case TextureFormat.DXT5: return decodeBlocks(CompressionFormat.Bc3);
                 default: return null;
             }
             byte[] data = new byte[m_Width * m_Height * 4];
@@ -68,6 +73,21 @@ namespace AssetsTools.NET.Texture
                 {
                     data[i * 4 + c] = order[c] < 0 ? (byte)255 : pictureData[i * bpp + order[c]];
                 }
+            }
+            return data;
+        }
+
+        // the first mip level's blocks, decoded rows as stored, as BGRA32
+        private byte[] decodeBlocks(CompressionFormat format)
+        {
+            ColorRgba32[] pixels = new BcDecoder().DecodeRaw(pictureData, m_Width, m_Height, format);
+            byte[] data = new byte[pixels.Length * 4];
+            for (int i = 0; i < pixels.Length; i++)
+            {
+                data[i * 4] = pixels[i].b;
+                data[i * 4 + 1] = pixels[i].g;
+                data[i * 4 + 2] = pixels[i].r;
+                data[i * 4 + 3] = pixels[i].a;
             }
             return data;
         }

@@ -149,6 +149,38 @@ namespace QGMiniGame.Tests
         }
 
         [Fact]
+        public void UnifiedSdkWithoutSavedConfigStillConverts()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                var config = NewConfig(project);
+                config.useSdk = true;
+                Convert(config);
+                Assert.DoesNotContain("$", File.ReadAllText(Path.Combine(config.GetVivoWebGlPath(), "src", "game.js")));
+            }
+        }
+
+        [Fact]
+        public void LocalIconIsKeptOnTheNextConversion()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                var config = NewConfig(project);
+                config.envConfig.icon = Path.Combine(project.Dir, "logo.png");
+                File.WriteAllText(config.envConfig.icon, "png");
+                Convert(config);
+
+                project.Reload();
+                EditorHost.ExecuteMenuItem("vivo小游戏/转换小游戏");
+                EditorHost.DrawFrame(press: "生成并转换");
+                PumpUntil("rpk构建成功");
+                string src = Path.Combine(config.GetVivoWebGlPath(), "src");
+                Assert.True(File.Exists(Path.Combine(src, "logo.png")));
+                Assert.Contains("\"icon\":\"/logo.png\"", File.ReadAllText(Path.Combine(src, "manifest.json")));
+            }
+        }
+
+        [Fact]
         public void CdnLoadingWithoutAddressEndsInNotification()
         {
             using (var project = new UnityProjectCopy())

@@ -1,8 +1,12 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Threading;
 using QGMiniGameCore;
 using UnityEditor;
 using UnityEngine;
@@ -86,6 +90,41 @@ namespace QGMiniGame.Tests
 
                 frame = EditorHost.DrawFrame(press: "运行");
                 Assert.Contains("[Notification] 已运行，无需重复启动服务!!!", frame);
+            }
+        }
+
+        [Fact]
+        public void ServedRpkCanBeFetchedAfterTheEditorHasExited()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                var config = ConvertTests.NewConfig(project);
+                ConvertTests.Convert(config);
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+
+                // the editor presses 运行 and exits at once: nobody reads the server's output any more
+                string host = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UnityHost.exe");
+                var info = new ProcessStartInfo("mono", $"\"{host}\" \"{project.Dir}\" vivo小游戏/转换小游戏 --press 运行") { UseShellExecute = false, RedirectStandardOutput = true };
+                info.EnvironmentVariables["MG_SERVICE_PORT"] = port.ToString();
+                using (Process editor = Process.Start(info))
+                {
+                    editor.StandardOutput.ReadToEnd();
+                    editor.WaitForExit();
+                }
+
+                byte[] rpk = null;
+                using (var web = new WebClient())
+                {
+                    for (int i = 0; i < 100 && rpk == null; i++)
+                    {
+                        try { rpk = web.DownloadData($"http://127.0.0.1:{port}/com.test.unitygame.debug.rpk"); }
+                        catch (WebException) { Thread.Sleep(200); }
+                    }
+                }
+                Assert.Equal(File.ReadAllBytes(Path.Combine(config.GetVivoWebGlPath(), "dist", "com.test.unitygame.debug.rpk")), rpk);
             }
         }
 

@@ -1,6 +1,8 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Text;
 using Xunit;
 
 namespace WXTextureTools.Tests
@@ -36,6 +38,63 @@ namespace WXTextureTools.Tests
             // the rewritten first data file holds name references, not pixels
             Run read = Tool.Exec("-option=readerFB", "-fbPath=" + Tool.FirstData(dir, "out"), "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
             Assert.Equal(3, read.Lines.Count(l => l == "format: ETC_RGB4"));
+        }
+
+        // A first data file whose bundle holds an 8x4 DXT1 texture (left block red, right block red and blue rows)
+        // and a 4x4 DXT5 one (green and blue rows, opaque above, clear below), blocks written by hand.
+        static void WriteDxtBuild(string dir)
+        {
+            byte[] dxt1 = { 0x00, 0xF8, 0x1F, 0x00, 0, 0, 0, 0, 0x00, 0xF8, 0x1F, 0x00, 0x00, 0x55, 0x00, 0x55 };
+            byte[] dxt5 = { 255, 0, 0, 0, 0, 0x49, 0x92, 0x24, 0xE0, 0x07, 0x1F, 0x00, 0x00, 0x55, 0x00, 0x55 };
+            string Tex(int id, string name, int width, int format, byte[] data) => "{\"pathId\":" + id + ",\"classId\":28,\"fields\":{\"m_Name\":\"" + name
+                + "\",\"m_Width\":" + width + ",\"m_Height\":4,\"m_TextureFormat\":" + format + ",\"m_MipCount\":1,\"m_IsReadable\":false,\"image data\":\"" + Convert.ToBase64String(data) + "\"}}";
+            byte[] body = Encoding.UTF8.GetBytes("{\"files\":[{\"name\":\"CAB-data0\",\"assets\":{\"unityVersion\":\"2019.4.40f1\",\"assets\":["
+                + Tex(1, "Coin_DXT1", 8, 10, dxt1) + "," + Tex(2, "Coin_DXT5", 4, 12, dxt5) + "]}}]}");
+            var bundle = new MemoryStream();
+            bundle.Write(Encoding.ASCII.GetBytes("UnityFS\0\0"), 0, 9);
+            bundle.Write(BitConverter.GetBytes(body.Length), 0, 4);
+            bundle.Write(body, 0, body.Length);
+            var files = new[] { ("data.unity3d", bundle.ToArray()), ("Resources/unity_default_resources", Encoding.UTF8.GetBytes("{\"unityVersion\":\"2019.4.40f1\",\"assets\":[]}")) };
+            Directory.CreateDirectory(Path.GetDirectoryName(Tool.FirstData(dir)));
+            using (var w = new BinaryWriter(File.Create(Tool.FirstData(dir))))
+            {
+                int offset = 20 + files.Sum(f => 12 + f.Item1.Length);
+                w.Write(Encoding.ASCII.GetBytes("UnityWebData1.0\0"));
+                w.Write(offset);
+                foreach (var f in files)
+                {
+                    w.Write(offset); w.Write(f.Item2.Length); w.Write(f.Item1.Length); w.Write(Encoding.ASCII.GetBytes(f.Item1));
+                    offset += f.Item2.Length;
+                }
+                foreach (var f in files) w.Write(f.Item2);
+            }
+        }
+
+        [Fact]
+        public void DxtTexturesAreDecodedExportedAndConverted()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "wxtt-" + Guid.NewGuid().ToString("N"));
+            WriteDxtBuild(dir);
+            Assert.Equal("200", Tool.Export(dir).Done);
+            using (var dxt1 = new Bitmap(Png(dir, 8, "Coin_DXT1.8795effc")))
+            {
+                Assert.Equal(Color.FromArgb(255, 255, 0, 0), dxt1.GetPixel(3, 1));
+                Assert.Equal(Color.FromArgb(255, 0, 0, 255), dxt1.GetPixel(4, 1));
+                Assert.Equal(Color.FromArgb(255, 255, 0, 0), dxt1.GetPixel(7, 2));
+            }
+            using (var dxt5 = new Bitmap(Png(dir, 4, "Coin_DXT5.c5130551")))
+            {
+                Assert.Equal(Color.FromArgb(255, 0, 255, 0), dxt5.GetPixel(0, 0));
+                Assert.Equal(Color.FromArgb(255, 0, 0, 255), dxt5.GetPixel(1, 1));
+                Assert.Equal(0, dxt5.GetPixel(2, 3).A);
+            }
+            Run read = Tool.Exec("-option=readerFB", "-fbPath=" + Tool.FirstData(dir, "out"), "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
+            Assert.Equal(2, read.Lines.Count(l => l == "format: ETC_RGB4"));
+            Run convert = Tool.Exec("-option=convert", "-dataDir=" + dir + "/data", "-outDir=" + dir + "/out/Assets/Textures", "-execRoot=" + Tool.ExecRoot);
+            Assert.Equal("All Asset Textures have been converted! (Failed count: 0)", convert.Done);
+            Assert.True(File.Exists(dir + "/out/Assets/Textures/astc/8/Coin_DXT1.8795effc.txt"));
+            Tool.Exec("-option=fbDecompress", "-sourceDir=" + dir + "/webgl", "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/fb");
+            Assert.True(File.Exists(dir + "/fb/firstBundleTextures/png/4/Coin_DXT5.c5130551.png"));
         }
 
         [Fact]

@@ -68,7 +68,11 @@ namespace QGMiniGameCore
             config.envConfig.versionCode = manifest.versionCode;
             config.envConfig.minPlatformVersion = manifest.minPlatformVersion;
             config.envConfig.orientation = manifest.deviceOrientation;
-            config.envConfig.icon = manifest.icon;
+            // 转换时本地图标已复制为 src 下的 "/<文件名>"，此时保留配置中的本地路径
+            if (manifest.icon != "/" + Path.GetFileName(config.envConfig.icon))
+            {
+                config.envConfig.icon = manifest.icon;
+            }
         }
 
         public static void SetPlayer(bool useWebgl2)
@@ -170,7 +174,7 @@ namespace QGMiniGameCore
             }
             File.WriteAllText(GetManifestPath(config), JsonMapper.ToJson(manifest));
 
-            if (config.useSdk)
+            if (config.useSdk && File.Exists(QGSDKEditorWindow.filePath))
             {
                 File.Copy(QGSDKEditorWindow.filePath, Path.Combine(srcPath, Path.GetFileName(QGSDKEditorWindow.filePath)), true);
             }

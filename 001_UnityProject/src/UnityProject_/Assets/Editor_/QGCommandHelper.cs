@@ -78,12 +78,19 @@ namespace QGMiniGameCore
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
 
-                using (var writer = process.StandardInput)
+                try
                 {
-                    if (writer.BaseStream.CanWrite)
+                    using (var writer = process.StandardInput)
                     {
-                        writer.WriteLine("y");
+                        if (writer.BaseStream.CanWrite)
+                        {
+                            writer.WriteLine("y");
+                        }
                     }
+                }
+                catch (IOException)
+                {
+                    // 命令已结束，无需再确认
                 }
 
                 await Task.Run(() => process.WaitForExit());
