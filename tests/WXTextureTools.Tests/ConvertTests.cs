@@ -8,7 +8,7 @@ namespace WXTextureTools.Tests
     /// <summary>-option=convert on the PNGs of a -option=text run, through the converters in stubs/execRoot.</summary>
     public class ConvertTests
     {
-        static Run Convert(string dir, params string[] more)
+        internal static Run Convert(string dir, params string[] more)
         {
             return Tool.Exec(new[] { "-option=convert", "-dataDir=" + dir + "/data", "-outDir=" + dir + "/out/Assets/Textures", "-execRoot=" + Tool.ExecRoot }.Concat(more).ToArray());
         }

@@ -90,8 +90,7 @@ namespace WXTextureTools.Tests
             }
             Run read = Tool.Exec("-option=readerFB", "-fbPath=" + Tool.FirstData(dir, "out"), "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/data");
             Assert.Equal(2, read.Lines.Count(l => l == "format: ETC_RGB4"));
-            Run convert = Tool.Exec("-option=convert", "-dataDir=" + dir + "/data", "-outDir=" + dir + "/out/Assets/Textures", "-execRoot=" + Tool.ExecRoot);
-            Assert.Equal("All Asset Textures have been converted! (Failed count: 0)", convert.Done);
+            Assert.Equal("All Asset Textures have been converted! (Failed count: 0)", ConvertTests.Convert(dir).Done);
             Assert.True(File.Exists(dir + "/out/Assets/Textures/astc/8/Coin_DXT1.8795effc.txt"));
             Tool.Exec("-option=fbDecompress", "-sourceDir=" + dir + "/webgl", "-classDataPath=" + Tool.ClassData, "-dataDir=" + dir + "/fb");
             Assert.True(File.Exists(dir + "/fb/firstBundleTextures/png/4/Coin_DXT5.c5130551.png"));
