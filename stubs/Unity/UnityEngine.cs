@@ -1,5 +1,5 @@
 // Plain stand-in of the Unity editor: the UnityEngine runtime types the QGMiniGame plug-in calls
-// (Debug, Application, SystemInfo, Screen, Color32, Vector2, Rect, Texture2D, ScriptableObject, GUIContent,
+// (Debug, Application, SystemInfo, Screen, Color32, Vector2, Rect, Object, Texture2D, ScriptableObject, GUIContent,
 // GUIStyle, GUIUtility, ColorSpace, Rendering.GraphicsDeviceType). No engine is behind them.
 using System;
 using System.IO;
@@ -56,7 +56,13 @@ namespace UnityEngine
         public Rect(float x, float y, float width, float height) { this.x = x; this.y = y; this.width = width; this.height = height; }
     }
 
-    public class Texture
+    public class Object
+    {
+        // Unity frees the object's native memory at once; the stand-in holds none.
+        public static void DestroyImmediate(Object obj) { }
+    }
+
+    public class Texture : Object
     {
         public int width { get; protected set; }
         public int height { get; protected set; }

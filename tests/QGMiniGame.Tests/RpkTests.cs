@@ -69,6 +69,42 @@ namespace QGMiniGame.Tests
         }
 
         [Fact]
+        public void UnderZshAMissingMgServiceGivesNoPath()
+        {
+            string shell = Environment.GetEnvironmentVariable("SHELL");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            string stubs = Path.Combine(UnityProjectCopy.FindRepo(), "stubs");
+            string withoutStubs = string.Join(":", path.Split(':').Where(p => p != stubs));
+            Environment.SetEnvironmentVariable("SHELL", "/bin/zsh");
+            try
+            {
+                Environment.SetEnvironmentVariable("PATH", stubs + ":" + withoutStubs);
+                Assert.Equal(Path.Combine(stubs, "mg-service"), CommandHelper.GetQGPath());
+                // zsh's which prints "mg-service not found" on standard output
+                Environment.SetEnvironmentVariable("PATH", withoutStubs);
+                Assert.Equal("", CommandHelper.GetQGPath());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("SHELL", shell);
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
+        public void RunCmdReadsLongOutputAndErrorTogether()
+        {
+            using (var project = new UnityProjectCopy())
+            {
+                // more than a pipe buffer on each stream (运行 ends the previous server through RunCmd)
+                var run = System.Threading.Tasks.Task.Run(() => new CommandHelper().RunCmd("yes o 2>/dev/null | head -c 200000; yes e 2>/dev/null | head -c 200000 >&2", "", 10));
+                Assert.True(run.Wait(TimeSpan.FromSeconds(30)), "RunCmd did not return");
+                Assert.Equal(200000, run.Result[0].Length);
+                Assert.Equal(200000, run.Result[1].Length);
+            }
+        }
+
+        [Fact]
         public void RunServesRpkAndShowsItsQrCode()
         {
             using (var project = new UnityProjectCopy())

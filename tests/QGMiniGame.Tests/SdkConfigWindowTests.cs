@@ -72,6 +72,15 @@ namespace QGMiniGame.Tests
                 Assert.Contains("== 提示 ==", frame);
                 Assert.Contains("构建完成", frame);
                 Assert.DoesNotContain("正在构建", frame);
+
+                // the caller gets its answer: 确定 gives true, closing the window without one false
+                var answers = new List<bool>();
+                NonBlockingDialogWindow.Show("提示", "是否继续", answers.Add);
+                EditorHost.DrawFrame(press: "确定");
+                Assert.Empty(EditorHost.Windows.OfType<NonBlockingDialogWindow>());
+                NonBlockingDialogWindow.Show("提示", "是否继续", answers.Add);
+                EditorHost.Windows.OfType<NonBlockingDialogWindow>().Single().Close();
+                Assert.Equal(new[] { true, false }, answers);
             }
         }
     }

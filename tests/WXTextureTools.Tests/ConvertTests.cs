@@ -66,6 +66,30 @@ namespace WXTextureTools.Tests
             Assert.True(File.Exists(Out(dir, "astc", 4, "hero.99c4ec3e")));
             Assert.False(Directory.Exists(dir + "/out/Assets/Textures/dds/4"));
             Assert.False(Directory.Exists(dir + "/out/Assets/Textures/etc2/4"));
+            // DXT5 left behind by an ASTC-only run in another colour space is made again by the next full run
+            Convert(dir);
+            string dds = Out(dir, "dds", 4, "hero.99c4ec3e");
+            File.WriteAllText(dds, "gamma");
+            Convert(dir, "-type=ASTC", "-colorSpace=Linear");
+            Convert(dir, "-colorSpace=Linear");
+            Assert.NotEqual("gamma", File.ReadAllText(dds));
+        }
+
+        // A copy of stubs/execRoot in dir/exec with the named converters replaced by a script.
+        static string ExecRootWith(string dir, string script, params string[] names)
+        {
+            string execRoot = dir + "/exec";
+            Directory.CreateDirectory(execRoot);
+            foreach (string f in Directory.GetFiles(Tool.ExecRoot))
+            {
+                File.Copy(f, Path.Combine(execRoot, Path.GetFileName(f)));
+            }
+            foreach (string name in names)
+            {
+                File.WriteAllText(Path.Combine(execRoot, name), script);
+            }
+            System.Diagnostics.Process.Start("chmod", "-R +x " + execRoot).WaitForExit();
+            return execRoot;
         }
 
         [Fact]
@@ -73,21 +97,25 @@ namespace WXTextureTools.Tests
         {
             string dir = Tool.NewDir();
             Tool.Export(dir);
-            string execRoot = dir + "/exec";
-            Directory.CreateDirectory(execRoot);
-            foreach (string f in Directory.GetFiles(Tool.ExecRoot))
-            {
-                File.Copy(f, Path.Combine(execRoot, Path.GetFileName(f)));
-            }
-            foreach (string name in new[] { "PVRTexToolCLI", "PVRTexToolCLI.exe" })
-            {
-                File.WriteAllText(Path.Combine(execRoot, name), "#!/bin/sh\nexit 1\n");
-            }
-            System.Diagnostics.Process.Start("chmod", "-R +x " + execRoot).WaitForExit();
+            string execRoot = ExecRootWith(dir, "#!/bin/sh\nexit 1\n", "PVRTexToolCLI", "PVRTexToolCLI.exe");
             Run run = Tool.Exec("-option=convert", "-dataDir=" + dir + "/data", "-outDir=" + dir + "/out/Assets/Textures", "-execRoot=" + execRoot);
             // DXT5 and ETC2 fail for each of the three textures, ASTC and pngquant do not
             Assert.Equal("All Asset Textures have been converted! (Failed count: 6)", run.Done);
             Assert.True(File.Exists(Out(dir, "astc", 4, "hero.99c4ec3e")));
+        }
+
+        [Fact]
+        public void AConverterPastItsTimeoutIsEndedBeforeTheRetry()
+        {
+            string dir = Tool.NewDir();
+            Tool.Export(dir);
+            // the first astcenc outlasts the first timeout (30 s for small textures), then would write its output again
+            string execRoot = ExecRootWith(dir, "#!/bin/sh\nif mkdir \"$0.slow\" 2>/dev/null; then echo $$ > \"$0.slow/pid\"; sleep 90; fi\nexec /usr/bin/astcenc \"$@\"\n", "astcenc-avx2", "astcenc-neon");
+            Run run = Tool.Exec("-option=convert", "-type=ASTC", "-dataDir=" + dir + "/data", "-outDir=" + dir + "/out/Assets/Textures", "-execRoot=" + execRoot);
+            Assert.Equal("All Asset Textures have been converted! (Failed count: 0)", run.Done);
+            string slow = Directory.GetDirectories(execRoot, "*.slow").Single();
+            string stat = "/proc/" + File.ReadAllText(slow + "/pid").Trim() + "/stat";
+            Assert.False(File.Exists(stat) && !File.ReadAllText(stat).Contains(") Z "), "the timed-out astcenc still runs");
         }
 
         [Theory]

@@ -41,11 +41,11 @@ namespace WXTextureTools.Tests
         }
 
         // A first data file whose bundle holds an 8x4 DXT1 texture (left block red, right block red and blue rows)
-        // and a 4x4 DXT5 one (green and blue rows, opaque above, clear below), blocks written by hand.
-        static void WriteDxtBuild(string dir)
+        // and a 4x4 DXT5 one (green and blue rows, opaque above, `lowerAlpha` below), blocks written by hand.
+        static void WriteDxtBuild(string dir, byte lowerAlpha = 0)
         {
             byte[] dxt1 = { 0x00, 0xF8, 0x1F, 0x00, 0, 0, 0, 0, 0x00, 0xF8, 0x1F, 0x00, 0x00, 0x55, 0x00, 0x55 };
-            byte[] dxt5 = { 255, 0, 0, 0, 0, 0x49, 0x92, 0x24, 0xE0, 0x07, 0x1F, 0x00, 0x00, 0x55, 0x00, 0x55 };
+            byte[] dxt5 = { 255, lowerAlpha, 0, 0, 0, 0x49, 0x92, 0x24, 0xE0, 0x07, 0x1F, 0x00, 0x00, 0x55, 0x00, 0x55 };
             string Tex(int id, string name, int width, int format, byte[] data) => "{\"pathId\":" + id + ",\"classId\":28,\"fields\":{\"m_Name\":\"" + name
                 + "\",\"m_Width\":" + width + ",\"m_Height\":4,\"m_TextureFormat\":" + format + ",\"m_MipCount\":1,\"m_IsReadable\":false,\"image data\":\"" + Convert.ToBase64String(data) + "\"}}";
             byte[] body = Encoding.UTF8.GetBytes("{\"files\":[{\"name\":\"CAB-data0\",\"assets\":{\"unityVersion\":\"2019.4.40f1\",\"assets\":["
@@ -99,10 +99,16 @@ namespace WXTextureTools.Tests
         [Fact]
         public void LinearColourSpaceAlsoWritesLinearPngs()
         {
-            string dir = Tool.NewDir();
+            string dir = Path.Combine(Path.GetTempPath(), "wxtt-" + Guid.NewGuid().ToString("N"));
+            WriteDxtBuild(dir, 128);
             Tool.Export(dir, "-colorSpace=Linear");
-            Assert.True(File.Exists(dir + "/out/Assets/Textures/lpng/4/hero.99c4ec3e.png"));
-            Assert.True(File.Exists(Png(dir, 4, "hero.99c4ec3e")));
+            string lpng = Directory.GetFiles(dir + "/out/Assets/Textures/lpng/4", "Coin_DXT5.*").Single();
+            Assert.True(File.Exists(Png(dir, 4, Path.GetFileNameWithoutExtension(lpng))));
+            // the colours go through the gamma curve, the alpha stays as it is
+            using (var linear = new Bitmap(lpng))
+            {
+                Assert.Equal(Color.FromArgb(128, 0, 0, 255), linear.GetPixel(2, 3));
+            }
         }
 
         [Fact]
@@ -123,7 +129,8 @@ namespace WXTextureTools.Tests
         {
             string dir = Tool.NewDir();
             Directory.CreateDirectory(dir + "/data");
-            File.WriteAllText(dir + "/data/wxAssetsTools.conf", "astcForceBlockSize = 6x6\ntextureNameLowercase = true\n");
+            // a repeated key takes its last value
+            File.WriteAllText(dir + "/data/wxAssetsTools.conf", "astcForceBlockSize = 8x8\nastcForceBlockSize = 6x6\ntextureNameLowercase = true\n");
             Tool.Export(dir);
             // the block size joins the texture's hash, so the name changes with it
             Assert.Contains("\"name\":\"hero.91e37363\",\"astc\":\"6x6\"", File.ReadAllText(dir + "/data/DEALSFILERECORD.json").Replace("\"width\":4,\"height\":4,", ""));

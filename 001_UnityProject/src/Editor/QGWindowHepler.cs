@@ -353,10 +353,17 @@ namespace QGMiniGameCore
                  {
                      qrCodeNewTexture.SetPixels32(colors);
                      qrCodeNewTexture.Apply();
+                     if (qrCodeTexture != null) {
+                         UnityEngine.Object.DestroyImmediate(qrCodeTexture);
+                     }
                      qrCodeTexture = qrCodeNewTexture;
                      if (!isLogContainsUrl) {
                          logOutput.AppendLine("二维码生成完成");
                      }
+                 }
+                 else
+                 {
+                     UnityEngine.Object.DestroyImmediate(qrCodeNewTexture);
                  }
                  qrCodeHelper.ResetStatus();
              });

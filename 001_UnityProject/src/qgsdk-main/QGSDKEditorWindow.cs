@@ -143,6 +143,8 @@ namespace QGMiniGameCore
                 {
                     adConfigs.Remove(adType);
                     saveSdkConfig();
+                    GUILayout.EndHorizontal();
+                    EditorGUILayout.EndVertical();
                     break;
                 }
                 GUILayout.EndHorizontal();
@@ -168,6 +170,7 @@ namespace QGMiniGameCore
                             ids.Remove($"id{j}");
                         }
                         saveSdkConfig();
+                        EditorGUILayout.EndHorizontal();
                         break;
                     }
                     EditorGUILayout.EndHorizontal();

@@ -65,10 +65,10 @@ namespace WXTextureTools.Application.Global
                     continue;
                 }
 
-                string[] arr = row.Split('=');
+                string[] arr = row.Split(new char[] { '=' }, 2);
                 if (arr.Length >= 2)
                 {
-                    Configs.Add(arr[0].Trim(), arr[1].Trim());
+                    Configs[arr[0].Trim()] = arr[1].Trim();
                 }
             }
         }

@@ -29,7 +29,7 @@ namespace WXTextureTools.Application.Texture
         {
             if (!File.Exists(path))
             {
-                new WXException("FirstBundleText file [" + path + "] is not Exists.");
+                throw new WXException("FirstBundleText file [" + path + "] is not Exists.");
             }
         }
 
@@ -206,7 +206,7 @@ namespace WXTextureTools.Application.Texture
                 }
             }
 
-            using (FileStream fs = File.OpenWrite(dstPath))
+            using (FileStream fs = File.Create(dstPath))
             using (AssetsFileWriter writer = new AssetsFileWriter(fs))
             {
                 inst.file.Write(writer, 0);
@@ -341,6 +341,12 @@ namespace WXTextureTools.Application.Texture
 
                     string pngName = name + "." + md5Name;
                     string uriPngName = Uri.EscapeUriString(pngName);
+                    //* 引用名长度只用一个字节记录
+                    if ((uriPngName + suffix).Length > 255)
+                    {
+                        UnityBridgeHandler.ConsoleMessage("Error: The name of picture [" + name + "] is too long, cannot use Wechat Texture Compressed.");
+                        continue;
+                    }
                     //* 过滤掉的纹理资源
                     if (ignore != null)
                     {
@@ -409,7 +415,7 @@ namespace WXTextureTools.Application.Texture
                     cnt++;
                 }
             }
-            using (FileStream fs = File.OpenWrite(dstPath))
+            using (FileStream fs = File.Create(dstPath))
             using (AssetsFileWriter writer = new AssetsFileWriter(fs))
             {
                 inst.file.Write(writer, 0);
@@ -483,6 +489,7 @@ namespace WXTextureTools.Application.Texture
                 Console.WriteLine("format: " + ((TextureFormat)tex.m_TextureFormat));
                 Console.WriteLine("-----------------------------");
             }
+            am.UnloadAllAssetsFiles(false);
             Console.WriteLine("首资源包信息结束。");
         }
 

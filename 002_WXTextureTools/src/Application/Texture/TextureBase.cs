@@ -40,13 +40,20 @@ namespace WXTextureTools.Application.Texture
         {
             //* 将 二进制文件数据 转化为文件，保存至Bundle文件目录 并 覆盖替换原文件
             AssetBundleFile bundle = new AssetBundleFile();
-            bundle.Read(new AssetsFileReader(File.OpenRead(origin)));
+            AssetsFileReader reader = new AssetsFileReader(File.OpenRead(origin));
             string tempOut = origin + ".c";
-            using (AssetsFileWriter writer = new AssetsFileWriter(tempOut))
+            try
             {
-                bundle.Pack(writer, AssetBundleCompressionType.LZ4, true, null);
+                bundle.Read(reader);
+                using (AssetsFileWriter writer = new AssetsFileWriter(tempOut))
+                {
+                    bundle.Pack(writer, AssetBundleCompressionType.LZ4, true, null);
+                }
             }
-            bundle.Close();
+            finally
+            {
+                bundle.Close();
+            }
 
             File.Delete(origin);
             try
@@ -59,6 +66,10 @@ namespace WXTextureTools.Application.Texture
                 if (!File.Exists(origin))
                 {
                     File.Move(tempOut, origin);
+                }
+                else
+                {
+                    throw;
                 }
             }
         }

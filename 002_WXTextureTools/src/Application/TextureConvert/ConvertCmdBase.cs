@@ -85,7 +85,7 @@ namespace WXTextureTools.Application.TextureConvert
 
             Log.log(new object[] { "ConvertCmdBase.runCmd - options", this.execPath, argsStr, this.outtime * 1000});
 
-            Process process = new Process()
+            using (Process process = new Process()
             {
                 StartInfo = new ProcessStartInfo()
                 {
@@ -96,20 +96,24 @@ namespace WXTextureTools.Application.TextureConvert
                     RedirectStandardOutput = true,
                     RedirectStandardError = true
                 }
-            };
-            process.Start();
-            //* 读取输出，避免缓冲区写满阻塞进程
-            process.BeginOutputReadLine();
-            process.BeginErrorReadLine();
-            bool result = process.WaitForExit(this.outtime * 1000);
-            Log.log(new object[] { "ConvertCmdBase.runCmd - WaitForExit", result});
-            if (result)
+            })
             {
-                return true;
-            }
-            else
-            {
-                return false;
+                process.Start();
+                //* 读取输出，避免缓冲区写满阻塞进程
+                process.BeginOutputReadLine();
+                process.BeginErrorReadLine();
+                bool result = process.WaitForExit(this.outtime * 1000);
+                Log.log(new object[] { "ConvertCmdBase.runCmd - WaitForExit", result});
+                if (result)
+                {
+                    return true;
+                }
+                else
+                {
+                    //* 超时进程结束掉，避免与下一次执行同时写入输出
+                    process.Kill();
+                    return false;
+                }
             }
         }
     }

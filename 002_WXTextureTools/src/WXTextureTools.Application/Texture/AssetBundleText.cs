@@ -29,7 +29,7 @@ namespace WXTextureTools.Application.Texture
         public AssetBundleText(string path, string classDataPath) : base(path, classDataPath) {
             if(!File.Exists(path))
             {
-                new WXException("AssetBundleText file [" + path + "] is not Exists.");
+                throw new WXException("AssetBundleText file [" + path + "] is not Exists.");
             }
         }
 
@@ -57,170 +57,178 @@ namespace WXTextureTools.Application.Texture
             }
             int total = 0;
             int fileTotal = inst.file.GetAllFileNames().Count;
-            for (int i = 0; i < fileTotal; i++)
+            try
             {
-                AssetsFileInstance fi = am.LoadAssetsFileFromBundle(inst, i);
-                if (fi != null)
+                for (int i = 0; i < fileTotal; i++)
                 {
-                    getAMClassData(fi.file.Metadata.UnityVersion, am);
-                    foreach (AssetFileInfo assetInfo in fi.file.GetAssetsOfType((int)AssetClassID.Texture2D))
+                    AssetsFileInstance fi = am.LoadAssetsFileFromBundle(inst, i);
+                    if (fi != null)
                     {
-                        AssetTypeValueField baseField = am.GetBaseField(fi, assetInfo);
-
-                        string name = baseField["m_Name"].AsString;
-                        if (string.IsNullOrEmpty(name))
-                            name = "emptyname";
-
-                        if (TextureBase.GetTextureNameLowercase())
+                        getAMClassData(fi.file.Metadata.UnityVersion, am);
+                        foreach (AssetFileInfo assetInfo in fi.file.GetAssetsOfType((int)AssetClassID.Texture2D))
                         {
-                            name = name.ToLower();
-                        }
+                            AssetTypeValueField baseField = am.GetBaseField(fi, assetInfo);
 
-                        int width = baseField["m_Width"].AsInt;
-                        int height = baseField["m_Height"].AsInt;
+                            string name = baseField["m_Name"].AsString;
+                            if (string.IsNullOrEmpty(name))
+                                name = "emptyname";
 
-                        name = Regex.Replace(name, @"(\||/)", "_");
-                        name = name.Replace('#', '_');
+                            if (TextureBase.GetTextureNameLowercase())
+                            {
+                                name = name.ToLower();
+                            }
+
+                            int width = baseField["m_Width"].AsInt;
+                            int height = baseField["m_Height"].AsInt;
+
+                            name = Regex.Replace(name, @"(\||/)", "_");
+                            name = name.Replace('#', '_');
                        
 
-                        TextureFile tf = TextureFile.ReadTextureFile(baseField);
-                        if (!tf.m_IsReadable)
-                        {
-                            var pictureData = tf.pictureData;
-                            byte[] textureData;
-                            try
+                            TextureFile tf = TextureFile.ReadTextureFile(baseField);
+                            if (!tf.m_IsReadable)
                             {
-                                textureData = tf.GetTextureData(fi);
-                                if (textureData == null)
+                                var pictureData = tf.pictureData;
+                                byte[] textureData;
+                                try
                                 {
-                                    textureData = new byte[0];
-                                }
-                            }
-                            catch (Exception)
-                            {
-                                WXLogger.log("AssetBundleText slim - GetTextureData.Exception", name);
-                                continue;
-                            }
-                            String blockSize = null;
-                            String limitType = null;
-
-                            String limitTypeSuffix = "";
-                            if ((width % 4 != 0) || (height % 4 != 0))
-                            {
-                                limitType = "1";
-                            }
-                            // 强制压缩
-                            string forceAstcBlockSize = GetForceAstcBlockSize();
-                            if (forceAstcBlockSize != null)
-                            {
-                                blockSize = forceAstcBlockSize;
-                            }
-                            else
-                            {
-                                switch ((AssetsTools.NET.Texture.TextureFormat)(tf.m_TextureFormat))
-                                {
-                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_4x4:
-                                        blockSize = "4x4";
-                                        break;
-                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_5x5:
-                                        blockSize = "5x5";
-                                        break;
-                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_6x6:
-                                        blockSize = "6x6";
-                                        break;
-                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_8x8:
-                                        blockSize = "8x8";
-                                        break;
-                                    default:
-                                        break;
-                                }
-                            }
-
-                            
-                            
-                            String fileNameHash = null;
-                            if (limitType == null && (blockSize == null || blockSize == "8x8"))
-                            {
-                                fileNameHash = Utils.GetMd5Str(textureData).Substring(0, 8);
-                            }
-                            else
-                            {
-                                limitTypeSuffix = genASTCSuffix(blockSize, limitType);
-                                byte[] limitTypeSuffixData = System.Text.Encoding.Default.GetBytes(limitTypeSuffix);
-                                byte[] nTextureData = new byte[limitTypeSuffixData.Length + textureData.Length];
-                                Array.ConstrainedCopy(textureData, 0, nTextureData, 0, textureData.Length);
-                                Array.ConstrainedCopy(limitTypeSuffixData, 0, nTextureData, textureData.Length, limitTypeSuffixData.Length);
-                                fileNameHash = Utils.GetMd5Str(nTextureData).Substring(0, 8);
-                            }
-
-                            String pngName = name + "." + fileNameHash;
-                            WXLogger.log("AssetBundleText slim - pngName", pngName, textureData == null);
-                            // 如果有，删除贴图，使用 元数据 删除
-                            if (textureData != null && fbDel.needDel(pngName))
-                            {
-                                byte[] empData = new byte[] { 0b00000000 };
-
-                                tf.SetTextureDataRaw(empData, width, height);
-                                tf.m_TextureFormat = 34;
-                                tf.m_MipMap = false;
-                                tf.m_MipCount = 1;
-
-                                tf.WriteTo(baseField);
-                                total++;
-                                assetInfo.SetNewData(baseField);
-
-                                WXLogger.log("AssetBundleText slim - 1", pngName);
-                            }
-                            // 老式删除 - 为了兼容性
-                            else if (!fbDel.isUseRule())
-                            {
-                                foreach (JSON_SlimConfItem item in conf.list)
-                                {
-                                    // 如果相等
-                                    if (name.Equals(item.name))
+                                    textureData = tf.GetTextureData(fi);
+                                    if (textureData == null)
                                     {
-                                        bool bl = false;
-                                        if (pictureData == null || pictureData.Length == 0)
-                                        {
-                                            bl = true;
-                                        }
-                                        if (bl)
-                                        {
-                                            break;
-                                        }
-                                        String md5 = Utils.GetMd5Str(pictureData);
+                                        textureData = new byte[0];
+                                    }
+                                }
+                                catch (Exception)
+                                {
+                                    WXLogger.log("AssetBundleText slim - GetTextureData.Exception", name);
+                                    continue;
+                                }
+                                String blockSize = null;
+                                String limitType = null;
 
-                                        foreach (String md5Item in item.md5)
+                                String limitTypeSuffix = "";
+                                if ((width % 4 != 0) || (height % 4 != 0))
+                                {
+                                    limitType = "1";
+                                }
+                                // 强制压缩
+                                string forceAstcBlockSize = GetForceAstcBlockSize();
+                                if (forceAstcBlockSize != null)
+                                {
+                                    blockSize = forceAstcBlockSize;
+                                }
+                                else
+                                {
+                                    switch ((AssetsTools.NET.Texture.TextureFormat)(tf.m_TextureFormat))
+                                    {
+                                        case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_4x4:
+                                            blockSize = "4x4";
+                                            break;
+                                        case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_5x5:
+                                            blockSize = "5x5";
+                                            break;
+                                        case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_6x6:
+                                            blockSize = "6x6";
+                                            break;
+                                        case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_8x8:
+                                            blockSize = "8x8";
+                                            break;
+                                        default:
+                                            break;
+                                    }
+                                }
+
+                            
+                            
+                                String fileNameHash = null;
+                                if (limitType == null && (blockSize == null || blockSize == "8x8"))
+                                {
+                                    fileNameHash = Utils.GetMd5Str(textureData).Substring(0, 8);
+                                }
+                                else
+                                {
+                                    limitTypeSuffix = genASTCSuffix(blockSize, limitType);
+                                    byte[] limitTypeSuffixData = System.Text.Encoding.Default.GetBytes(limitTypeSuffix);
+                                    byte[] nTextureData = new byte[limitTypeSuffixData.Length + textureData.Length];
+                                    Array.ConstrainedCopy(textureData, 0, nTextureData, 0, textureData.Length);
+                                    Array.ConstrainedCopy(limitTypeSuffixData, 0, nTextureData, textureData.Length, limitTypeSuffixData.Length);
+                                    fileNameHash = Utils.GetMd5Str(nTextureData).Substring(0, 8);
+                                }
+
+                                String pngName = name + "." + fileNameHash;
+                                WXLogger.log("AssetBundleText slim - pngName", pngName, textureData == null);
+                                // 如果有，删除贴图，使用 元数据 删除
+                                if (textureData != null && fbDel.needDel(pngName))
+                                {
+                                    byte[] empData = new byte[] { 0b00000000 };
+
+                                    tf.SetTextureDataRaw(empData, width, height);
+                                    tf.m_TextureFormat = 34;
+                                    tf.m_MipMap = false;
+                                    tf.m_MipCount = 1;
+
+                                    tf.WriteTo(baseField);
+                                    total++;
+                                    assetInfo.SetNewData(baseField);
+
+                                    WXLogger.log("AssetBundleText slim - 1", pngName);
+                                }
+                                // 老式删除 - 为了兼容性
+                                else if (!fbDel.isUseRule())
+                                {
+                                    foreach (JSON_SlimConfItem item in conf.list)
+                                    {
+                                        // 如果相等
+                                        if (name.Equals(item.name))
                                         {
-                                            if (md5Item.Equals(md5))
+                                            bool bl = false;
+                                            if (pictureData == null || pictureData.Length == 0)
                                             {
                                                 bl = true;
-                                                byte[] empData = new byte[] { 0b00000000 };
-                                                tf.SetTextureDataRaw(empData, width, height);
-                                                tf.m_TextureFormat = 34;
-                                                tf.m_MipMap = false;
-                                                tf.m_MipCount = 1;
-                                                tf.WriteTo(baseField);
-                                                total++;
-                                                assetInfo.SetNewData(baseField);
-
-                                                WXLogger.log("AssetBundleText slim - 1", item.name);
                                             }
-
                                             if (bl)
                                             {
                                                 break;
                                             }
+                                            String md5 = Utils.GetMd5Str(pictureData);
+
+                                            foreach (String md5Item in item.md5)
+                                            {
+                                                if (md5Item.Equals(md5))
+                                                {
+                                                    bl = true;
+                                                    byte[] empData = new byte[] { 0b00000000 };
+                                                    tf.SetTextureDataRaw(empData, width, height);
+                                                    tf.m_TextureFormat = 34;
+                                                    tf.m_MipMap = false;
+                                                    tf.m_MipCount = 1;
+                                                    tf.WriteTo(baseField);
+                                                    total++;
+                                                    assetInfo.SetNewData(baseField);
+
+                                                    WXLogger.log("AssetBundleText slim - 1", item.name);
+                                                }
+
+                                                if (bl)
+                                                {
+                                                    break;
+                                                }
+                                            }
+                                            break;
                                         }
-                                        break;
                                     }
                                 }
                             }
                         }
-                    }
 
-                    inst.file.BlockAndDirInfo.DirectoryInfos[i].SetNewData(fi.file);
+                        inst.file.BlockAndDirInfo.DirectoryInfos[i].SetNewData(fi.file);
+                    }
                 }
+            }
+            catch (Exception)
+            {
+                am.UnloadBundleFile(path);
+                throw;
             }
 
             if (total == 0)
@@ -268,197 +276,211 @@ namespace WXTextureTools.Application.Texture
             }
             int fileTotal = inst.file.GetAllFileNames().Count;
             int total = 0;
-            for (int i = 0; i < fileTotal; i++)
+            try
             {
-                AssetsFileInstance fi = am.LoadAssetsFileFromBundle(inst, i);
-                if (fi != null)
+                for (int i = 0; i < fileTotal; i++)
                 {
-                    getAMClassData(fi.file.Metadata.UnityVersion, am);
-                    foreach (AssetFileInfo assetInfo in fi.file.GetAssetsOfType((int)AssetClassID.Texture2D))
+                    AssetsFileInstance fi = am.LoadAssetsFileFromBundle(inst, i);
+                    if (fi != null)
                     {
-                        AssetTypeValueField baseField = am.GetBaseField(fi, assetInfo);
-
-                        int width = baseField["m_Width"].AsInt;
-                        int height = baseField["m_Height"].AsInt;
-
-                        string name = baseField["m_Name"].AsString;
-                        if (string.IsNullOrEmpty(name))
-                            name = "emptyname";
-
-                        if (TextureBase.GetTextureNameLowercase())
+                        getAMClassData(fi.file.Metadata.UnityVersion, am);
+                        foreach (AssetFileInfo assetInfo in fi.file.GetAssetsOfType((int)AssetClassID.Texture2D))
                         {
-                            name = name.ToLower();
-                        }
+                            AssetTypeValueField baseField = am.GetBaseField(fi, assetInfo);
 
-                        String limitType = null;
-                        String blockSize = null;
+                            int width = baseField["m_Width"].AsInt;
+                            int height = baseField["m_Height"].AsInt;
 
-                        if (width == 0 || height == 0)
-                        {
-                            continue;
-                        }
+                            string name = baseField["m_Name"].AsString;
+                            if (string.IsNullOrEmpty(name))
+                                name = "emptyname";
 
-                        if ((width % 4 != 0) || (height % 4 != 0))
-                        {
-                            limitType = "1";
-
-                            if (!all)
+                            if (TextureBase.GetTextureNameLowercase())
                             {
-                                UnityBridgeHandler.ConsoleMessage("Error: The width or height of picture [" + name + "] is not a multiple of 4, cannot use Wechat Texture Compressed.");
+                                name = name.ToLower();
+                            }
+
+                            String limitType = null;
+                            String blockSize = null;
+
+                            if (width == 0 || height == 0)
+                            {
                                 continue;
                             }
-                        }
 
-
-                        name = Regex.Replace(name, @"(\||/)", "_");
-                        name = name.Replace('#', '_');
-
-                        TextureFile tf = TextureFile.ReadTextureFile(baseField);
-
-                        if (tf.m_IsReadable)
-                        {
-                            UnityBridgeHandler.ConsoleMessage("Warn: The picture [" + name + "] is readable, cannot use Wechat Texture Compressed.");
-                            continue;
-                        }
-
-                        byte[] textureData;
-                        try
-                        {
-                            textureData = tf.GetTextureData(fi);
-                            if (textureData == null)
+                            if ((width % 4 != 0) || (height % 4 != 0))
                             {
-                                UnityBridgeHandler.ConsoleMessage("Error: The TextureFormat of picture [" + name + "] is " + (AssetsTools.NET.Texture.TextureFormat)tf.m_TextureFormat + " , cannot get its texture, please use DXT5 then try again!");
-                                continue;
-                            }
-                        }
-                        catch (Exception)
-                        {
+                                limitType = "1";
 
-                            UnityBridgeHandler.ConsoleMessage("Warn: The picture [" + name + "] unpack error.Skip processing");
-                            continue;
-                        }
-
-
-
-
-                        string forceAstcBlockSize = GetForceAstcBlockSize();
-                        // 强制压缩
-                        if (forceAstcBlockSize != null)
-                        {
-                            blockSize = forceAstcBlockSize;
-                        }
-                        else
-                        {
-                            switch ((AssetsTools.NET.Texture.TextureFormat)(tf.m_TextureFormat))
-                            {
-                                case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_4x4:
-                                    blockSize = "4x4";
-                                    break;
-                                case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_5x5:
-                                    blockSize = "5x5";
-                                    break;
-                                case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_6x6:
-                                    blockSize = "6x6";
-                                    break;
-                                case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_8x8:
-                                    blockSize = "8x8";
-                                    break;
-                                default:
-                                    break;
-                            }
-                        }
-
-                        String limitTypeSuffix = "";
-
-                        String fileNameHash = null;
-                        if (limitType == null && (blockSize == null || blockSize == "8x8"))
-                        {
-                            fileNameHash = Utils.GetMd5Str(textureData).Substring(0, 8);
-                        }
-                        else
-                        {
-                            limitTypeSuffix = genASTCSuffix(blockSize, limitType);
-                            byte[] limitTypeSuffixData = System.Text.Encoding.Default.GetBytes(limitTypeSuffix);
-                            byte[] nTextureData = new byte[limitTypeSuffixData.Length + textureData.Length];
-                            Array.ConstrainedCopy(textureData, 0, nTextureData, 0, textureData.Length);
-                            Array.ConstrainedCopy(limitTypeSuffixData, 0, nTextureData, textureData.Length, limitTypeSuffixData.Length);
-                            fileNameHash = Utils.GetMd5Str(nTextureData).Substring(0, 8);
-                        }
-
-                        var tempMd51 = name + "." + fileNameHash;
-                        var tempMd52 = Uri.EscapeUriString(tempMd51);
-                        if (ignore != null)
-                        {
-                            if (ignore.needTextIgnore(tempMd51))
-                            {
-                                WXLogger.log("AssetBundleText.export-ignore", tempMd51, true);
-                                continue;
-                            }
-                            WXLogger.log("AssetBundleText.export-ignore", tempMd51, false);
-                        }
-                        else
-                        {
-                            string pngDir = String.Format("{0}{1}png{2}{3}", outDir, CONST.DS, CONST.DS, width);
-                            string pngOutPath = pngDir + CONST.DS + tempMd51 + ".png";
-                            if (!Directory.Exists(pngDir))
-                            {
-                                Directory.CreateDirectory(pngDir);
-                            }
-
-
-                            PhotoOutHandler pohandle = new PhotoOutHandler(textureData, width, height);
-                            if (!File.Exists(pngOutPath))
-                            {
-                                pohandle.writeDisk(pngOutPath);
-                            }
-
-
-                            if (colorSpace.Equals("Linear"))
-                            {
-                                string lpngDir = String.Format("{0}{1}lpng{2}{3}", outDir, CONST.DS, CONST.DS, width);
-                                string lpngOutPath = lpngDir + CONST.DS + name + "." + fileNameHash + ".png";
-
-                                if (!Directory.Exists(lpngDir))
+                                if (!all)
                                 {
-                                    Directory.CreateDirectory(lpngDir);
-                                }
-                                PhotoOutHandler lpohandle = PhotoOutHandler.SRGBToLinear(pohandle);
-                                if (!File.Exists(lpngOutPath))
-                                {
-                                    lpohandle.writeDisk(lpngOutPath);
+                                    UnityBridgeHandler.ConsoleMessage("Error: The width or height of picture [" + name + "] is not a multiple of 4, cannot use Wechat Texture Compressed.");
+                                    continue;
                                 }
                             }
 
-                            texturesInfo.Add(new JSON_DealsFileTextureInfo
+
+                            name = Regex.Replace(name, @"(\||/)", "_");
+                            name = name.Replace('#', '_');
+
+                            TextureFile tf = TextureFile.ReadTextureFile(baseField);
+
+                            if (tf.m_IsReadable)
                             {
-                                name = tempMd52,
-                                width = width,
-                                height = height,
-                                limittype = limitType,
-                                astc = blockSize
-                            });
+                                UnityBridgeHandler.ConsoleMessage("Warn: The picture [" + name + "] is readable, cannot use Wechat Texture Compressed.");
+                                continue;
+                            }
+
+                            byte[] textureData;
+                            try
+                            {
+                                textureData = tf.GetTextureData(fi);
+                                if (textureData == null)
+                                {
+                                    UnityBridgeHandler.ConsoleMessage("Error: The TextureFormat of picture [" + name + "] is " + (AssetsTools.NET.Texture.TextureFormat)tf.m_TextureFormat + " , cannot get its texture, please use DXT5 then try again!");
+                                    continue;
+                                }
+                            }
+                            catch (Exception)
+                            {
+
+                                UnityBridgeHandler.ConsoleMessage("Warn: The picture [" + name + "] unpack error.Skip processing");
+                                continue;
+                            }
+
+
+
+
+                            string forceAstcBlockSize = GetForceAstcBlockSize();
+                            // 强制压缩
+                            if (forceAstcBlockSize != null)
+                            {
+                                blockSize = forceAstcBlockSize;
+                            }
+                            else
+                            {
+                                switch ((AssetsTools.NET.Texture.TextureFormat)(tf.m_TextureFormat))
+                                {
+                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_4x4:
+                                        blockSize = "4x4";
+                                        break;
+                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_5x5:
+                                        blockSize = "5x5";
+                                        break;
+                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_6x6:
+                                        blockSize = "6x6";
+                                        break;
+                                    case AssetsTools.NET.Texture.TextureFormat.ASTC_RGB_8x8:
+                                        blockSize = "8x8";
+                                        break;
+                                    default:
+                                        break;
+                                }
+                            }
+
+                            String limitTypeSuffix = "";
+
+                            String fileNameHash = null;
+                            if (limitType == null && (blockSize == null || blockSize == "8x8"))
+                            {
+                                fileNameHash = Utils.GetMd5Str(textureData).Substring(0, 8);
+                            }
+                            else
+                            {
+                                limitTypeSuffix = genASTCSuffix(blockSize, limitType);
+                                byte[] limitTypeSuffixData = System.Text.Encoding.Default.GetBytes(limitTypeSuffix);
+                                byte[] nTextureData = new byte[limitTypeSuffixData.Length + textureData.Length];
+                                Array.ConstrainedCopy(textureData, 0, nTextureData, 0, textureData.Length);
+                                Array.ConstrainedCopy(limitTypeSuffixData, 0, nTextureData, textureData.Length, limitTypeSuffixData.Length);
+                                fileNameHash = Utils.GetMd5Str(nTextureData).Substring(0, 8);
+                            }
+
+                            var tempMd51 = name + "." + fileNameHash;
+                            var tempMd52 = Uri.EscapeUriString(tempMd51);
+                            // 引用名长度只用一个字节记录
+                            if ((tempMd52 + limitTypeSuffix).Length > 255)
+                            {
+                                UnityBridgeHandler.ConsoleMessage("Error: The name of picture [" + name + "] is too long, cannot use Wechat Texture Compressed.");
+                                continue;
+                            }
+                            if (ignore != null)
+                            {
+                                if (ignore.needTextIgnore(tempMd51))
+                                {
+                                    WXLogger.log("AssetBundleText.export-ignore", tempMd51, true);
+                                    continue;
+                                }
+                                WXLogger.log("AssetBundleText.export-ignore", tempMd51, false);
+                            }
+                            else
+                            {
+                                string pngDir = String.Format("{0}{1}png{2}{3}", outDir, CONST.DS, CONST.DS, width);
+                                string pngOutPath = pngDir + CONST.DS + tempMd51 + ".png";
+                                if (!Directory.Exists(pngDir))
+                                {
+                                    Directory.CreateDirectory(pngDir);
+                                }
+
+
+                                PhotoOutHandler pohandle = new PhotoOutHandler(textureData, width, height);
+                                if (!File.Exists(pngOutPath))
+                                {
+                                    pohandle.writeDisk(pngOutPath);
+                                }
+
+
+                                if (colorSpace.Equals("Linear"))
+                                {
+                                    string lpngDir = String.Format("{0}{1}lpng{2}{3}", outDir, CONST.DS, CONST.DS, width);
+                                    string lpngOutPath = lpngDir + CONST.DS + name + "." + fileNameHash + ".png";
+
+                                    if (!Directory.Exists(lpngDir))
+                                    {
+                                        Directory.CreateDirectory(lpngDir);
+                                    }
+                                    PhotoOutHandler lpohandle = PhotoOutHandler.SRGBToLinear(pohandle);
+                                    if (!File.Exists(lpngOutPath))
+                                    {
+                                        lpohandle.writeDisk(lpngOutPath);
+                                    }
+                                }
+
+                                texturesInfo.Add(new JSON_DealsFileTextureInfo
+                                {
+                                    name = tempMd52,
+                                    width = width,
+                                    height = height,
+                                    limittype = limitType,
+                                    astc = blockSize
+                                });
+                            }
+
+                            string newName = tempMd52 + limitTypeSuffix;
+                            byte[] limitSizeNameData = new byte[1 + newName.Length];
+                            limitSizeNameData[0] = (byte)(newName.Length);
+                            for (int item = 0; item < newName.Length; item++)
+                            {
+                                limitSizeNameData[item + 1] = (byte)newName[item];
+                            }
+
+                            tf.SetTextureDataRaw(limitSizeNameData, width, height);
+                            tf.m_TextureFormat = 34;
+                            tf.m_MipMap = false;
+                            tf.m_MipCount = 1;
+
+                            tf.WriteTo(baseField);
+                            total++;
+                            assetInfo.SetNewData(baseField);
                         }
 
-                        string newName = tempMd52 + limitTypeSuffix;
-                        byte[] limitSizeNameData = new byte[1 + newName.Length];
-                        limitSizeNameData[0] = (byte)(newName.Length);
-                        for (int item = 0; item < newName.Length; item++)
-                        {
-                            limitSizeNameData[item + 1] = (byte)newName[item];
-                        }
-
-                        tf.SetTextureDataRaw(limitSizeNameData, width, height);
-                        tf.m_TextureFormat = 34;
-                        tf.m_MipMap = false;
-                        tf.m_MipCount = 1;
-
-                        tf.WriteTo(baseField);
-                        total++;
-                        assetInfo.SetNewData(baseField);
+                        inst.file.BlockAndDirInfo.DirectoryInfos[i].SetNewData(fi.file);
                     }
-
-                    inst.file.BlockAndDirInfo.DirectoryInfos[i].SetNewData(fi.file);
                 }
+            }
+            catch (Exception)
+            {
+                am.UnloadBundleFile(path);
+                throw;
             }
 
             if (total == 0)
@@ -571,17 +593,28 @@ namespace WXTextureTools.Application.Texture
             }
 
 
+            try
+            {
+                am.UnloadBundleFile(path);
+            }
+            catch (Exception)
+            {
+
+            }
+
             Console.WriteLine("AB包信息打印结束。");
         } 
 
         public static bool IsAssetBundle(String path)
         {
-            FileReader reader = new FileReader(path);
-            if (reader.FileType == FileType.BundleFile)
+            using (FileReader reader = new FileReader(path))
             {
-                return true;
+                if (reader.FileType == FileType.BundleFile)
+                {
+                    return true;
+                }
+                return false;
             }
-            return false;
         }
     }
 }

@@ -30,12 +30,33 @@ namespace QGMiniGameCore
         {
             GUILayout.Label(_message, EditorStyles.wordWrappedLabel);
             GUILayout.FlexibleSpace();
+            GUILayout.BeginHorizontal();
+            if (GUILayout.Button("确定"))
+            {
+                Answer(true);
+                Close();
+            }
+            if (GUILayout.Button("取消"))
+            {
+                Answer(false);
+                Close();
+            }
+            GUILayout.EndHorizontal();
         }
 
-        // 窗口关闭时回调
+        // 结果只回调一次
+        private void Answer(bool result)
+        {
+            System.Action<bool> onResult = _onResult;
+            _onResult = null;
+            onResult?.Invoke(result);
+        }
+
+        // 窗口关闭时回调：未选择即关闭视为取消
         private void OnDestroy()
         {
             _instance = null;
+            Answer(false);
         }
     }
 }

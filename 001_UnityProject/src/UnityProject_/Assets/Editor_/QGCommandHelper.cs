@@ -115,6 +115,10 @@ namespace QGMiniGameCore
 
             using (Process process = CreateCmdProcess(args, workingDir))
             {
+                // 同时读取输出和错误，避免管道写满阻塞进程
+                Task<string> output = process.StandardOutput.ReadToEndAsync();
+                Task<string> error = process.StandardError.ReadToEndAsync();
+
                 for (int i = 0; i < timeout; i++)
                 {
                     if (process.HasExited) { break; }
@@ -122,14 +126,13 @@ namespace QGMiniGameCore
                     System.Threading.Thread.Sleep(1000);
                 }
 
-                result[0] = process.StandardOutput.ReadToEnd();
-                result[1] = process.StandardError.ReadToEnd();
-
                 if (!process.HasExited)
                 {
-                    process.CloseMainWindow();
-                    process.Close();
+                    process.Kill();
                 }
+
+                result[0] = output.Result;
+                result[1] = error.Result;
             }
 
             return result;
@@ -167,7 +170,8 @@ namespace QGMiniGameCore
                     }
                     string path = process.StandardOutput.ReadLine()?.Trim();
                     process.WaitForExit();
-                    return path ?? string.Empty;
+                    // 未找到时 zsh 的 which 也会向标准输出打印提示
+                    return process.ExitCode == 0 ? path ?? string.Empty : string.Empty;
                 }
             }
             catch

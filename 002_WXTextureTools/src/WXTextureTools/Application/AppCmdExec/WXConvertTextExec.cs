@@ -135,7 +135,7 @@ namespace WXTextureTools.Application.AppCmdExec
                 catch (Exception e)
                 {
                     WXLogger.log(new object[] { "WXConvertTextExec.convertText-astc-error", e });
-                    failedNum++;
+                    Interlocked.Increment(ref failedNum);
                     record.astc = false;
                     UnityBridgeHandler.ConsoleMessage("Output path:[" + desc_p + "] is failed.");
                 }
@@ -143,6 +143,12 @@ namespace WXTextureTools.Application.AppCmdExec
 
             if (this.onlyAstc)
             {
+                //* 色彩空间变更时 DXT、ETC 未重新生成，留待下次完整转化
+                if (record.colorSpace != colorSpace)
+                {
+                    record.dxt = false;
+                    record.etc = false;
+                }
                 record.colorSpace = colorSpace;
                 lock (this.textureConvertRecord)
                 {
@@ -169,7 +175,7 @@ namespace WXTextureTools.Application.AppCmdExec
                 catch (Exception e)
                 {
                     WXLogger.log(new object[] { "WXConvertTextExec.convertText-dxt-error", e });
-                    failedNum++;
+                    Interlocked.Increment(ref failedNum);
                     record.dxt = false;
                     UnityBridgeHandler.ConsoleMessage("Output path:[" + desc_p + "] is failed.");
                 }
@@ -193,7 +199,7 @@ namespace WXTextureTools.Application.AppCmdExec
                 catch (Exception e)
                 {
                     WXLogger.log(new object[] { "WXConvertTextExec.convertText-etc-error", e });
-                    failedNum++;
+                    Interlocked.Increment(ref failedNum);
                     record.etc = false;
                     UnityBridgeHandler.ConsoleMessage("Output path:[" + desc_p + "] is failed.");
                 }
@@ -211,7 +217,7 @@ namespace WXTextureTools.Application.AppCmdExec
                 catch (Exception e)
                 {
                     WXLogger.log(new object[] { "WXConvertTextExec.convertText-minpng-error", e });
-                    failedNum++;
+                    Interlocked.Increment(ref failedNum);
                     record.pngmin = false;
                     UnityBridgeHandler.ConsoleMessage("Output path:[" + p + "] is failed.");
                 }

@@ -48,41 +48,45 @@ namespace WXTextureTools.Application.FirstBundle
         public void unpack()
         {
             FileReader reader = new FileReader(path);
-
-            if (reader.FileType != FileType.WebFile)
+            try
             {
-                throw new WXException("File [" + this.path + "] is not WebFile, cannot unpack.");
-            }
-
-            this.webFile = new WebFile(reader);
-
-            if (!Directory.Exists(this.tempDir))
-            {
-                Directory.CreateDirectory(this.tempDir);
-            }
-
-            string tempDirFull = Path.GetFullPath(this.tempDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-
-            foreach (var file in this.webFile.fileList)
-            {
-                string tempFilePath = Path.GetFullPath(this.tempDir + CONST.DS + file.fileName);
-                if (!tempFilePath.StartsWith(tempDirFull, StringComparison.OrdinalIgnoreCase))
+                if (reader.FileType != FileType.WebFile)
                 {
-                    throw new WXException("File [" + this.path + "] contains invalid entry name [" + file.fileName + "], cannot unpack.");
+                    throw new WXException("File [" + this.path + "] is not WebFile, cannot unpack.");
                 }
 
-                byte[] tempBuffer = new byte[file.stream.Length];
-                file.stream.Read(tempBuffer, 0, tempBuffer.Length);
+                this.webFile = new WebFile(reader);
 
-                FileStream tempFileStream = new FileStream(tempFilePath, FileMode.Create);
-                BinaryWriter tempBinaryWriter = new BinaryWriter(tempFileStream);
-                tempBinaryWriter.Write(tempBuffer);
+                if (!Directory.Exists(this.tempDir))
+                {
+                    Directory.CreateDirectory(this.tempDir);
+                }
 
-                tempBinaryWriter.Close();
-                tempFileStream.Close();
+                string tempDirFull = Path.GetFullPath(this.tempDir).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+
+                foreach (var file in this.webFile.fileList)
+                {
+                    string tempFilePath = Path.GetFullPath(this.tempDir + CONST.DS + file.fileName);
+                    if (!tempFilePath.StartsWith(tempDirFull, StringComparison.OrdinalIgnoreCase))
+                    {
+                        throw new WXException("File [" + this.path + "] contains invalid entry name [" + file.fileName + "], cannot unpack.");
+                    }
+
+                    byte[] tempBuffer = new byte[file.stream.Length];
+                    file.stream.Read(tempBuffer, 0, tempBuffer.Length);
+
+                    FileStream tempFileStream = new FileStream(tempFilePath, FileMode.Create);
+                    BinaryWriter tempBinaryWriter = new BinaryWriter(tempFileStream);
+                    tempBinaryWriter.Write(tempBuffer);
+
+                    tempBinaryWriter.Close();
+                    tempFileStream.Close();
+                }
             }
-
-            reader.Dispose();
+            finally
+            {
+                reader.Dispose();
+            }
 
             unpacked = true;
         }
@@ -137,32 +141,34 @@ namespace WXTextureTools.Application.FirstBundle
         }
         public void join(string outPath)
         {
-            BinaryWriter bw = new BinaryWriter(new FileStream(outPath, FileMode.Create));
-            bw.Write(this.webFile.startBytes);
-            int sumOffset = this.webFile.startBytes.Length + 4;
-            foreach (WebFile.WebData data in this.webFile.dataList)
+            using (BinaryWriter bw = new BinaryWriter(new FileStream(outPath, FileMode.Create)))
             {
-                sumOffset += (4 + 4 + 4) + data.pathBytes.Length;
+                bw.Write(this.webFile.startBytes);
+                int sumOffset = this.webFile.startBytes.Length + 4;
+                foreach (WebFile.WebData data in this.webFile.dataList)
+                {
+                    sumOffset += (4 + 4 + 4) + data.pathBytes.Length;
+                }
+                bw.Write(BitConverter.GetBytes(sumOffset));
+                int nowOffset = sumOffset;
+                foreach (WebFile.WebData data in this.webFile.dataList)
+                {
+                    FileInfo tempFile = new FileInfo(this.tempDir + CONST.DS + Path.GetFileName(data.path));
+                    bw.Write(BitConverter.GetBytes(nowOffset));
+                    bw.Write(BitConverter.GetBytes((int)tempFile.Length));
+                    bw.Write(BitConverter.GetBytes(data.pathBytes.Length));
+                    nowOffset += (int)tempFile.Length;
+                    bw.Write(data.pathBytes);
+                }
+                foreach (WebFile.WebData data in this.webFile.dataList)
+                {
+                    using (BinaryReader br = new BinaryReader(new FileStream(this.tempDir + CONST.DS + Path.GetFileName(data.path), FileMode.Open)))
+                    {
+                        byte[] bytes = br.ReadBytes((int)br.BaseStream.Length);
+                        bw.Write(bytes);
+                    }
+                }
             }
-            bw.Write(BitConverter.GetBytes(sumOffset));
-            int nowOffset = sumOffset;
-            foreach (WebFile.WebData data in this.webFile.dataList)
-            {
-                FileInfo tempFile = new FileInfo(this.tempDir + CONST.DS + Path.GetFileName(data.path));
-                bw.Write(BitConverter.GetBytes(nowOffset));
-                bw.Write(BitConverter.GetBytes((int)tempFile.Length));
-                bw.Write(BitConverter.GetBytes(data.pathBytes.Length));
-                nowOffset += (int)tempFile.Length;
-                bw.Write(data.pathBytes);
-            }
-            foreach (WebFile.WebData data in this.webFile.dataList)
-            {
-                BinaryReader br = new BinaryReader(new FileStream(this.tempDir + CONST.DS + Path.GetFileName(data.path), FileMode.Open));
-                byte[] bytes = br.ReadBytes((int)br.BaseStream.Length);
-                bw.Write(bytes);
-                br.Close();
-            }
-            bw.Close();
 
             this.outPath = outPath;
         }

@@ -41,7 +41,7 @@ namespace WXTextureTools.Application.Options
             }
             string key = row.Substring(0, num);
             string value = row.Substring(num + 1, row.Length - num - 1);
-            this.configs.Add(key, value);
+            this.configs[key] = value;
         }
 
         public void printOptions()

@@ -36,7 +36,8 @@ namespace WXTextureTools.Application.PhotoOutput
             byte[] array2 = new byte[array.Length];
             for (int i = 0; i < array2.Length; i++)
             {
-                array2[i] = PhotoOutHandler.SRGBToLinearCal(array[i]);
+                //* BGRA 的第4字节为透明度，不做转换
+                array2[i] = i % 4 == 3 ? array[i] : PhotoOutHandler.SRGBToLinearCal(array[i]);
             }
             return new PhotoOutHandler(array2, h.width, h.height);
         }
@@ -54,15 +55,16 @@ namespace WXTextureTools.Application.PhotoOutput
 
         private static void SaveBgra32ToPng(byte[] bgraData, int width, int height, string filePath)
         {
-            Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb);
-            Rectangle rect = new Rectangle(0, 0, width, height);
-            BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.WriteOnly, bitmap.PixelFormat);
-            IntPtr scan = bitmapData.Scan0;
-            int num = System.Math.Abs(bitmapData.Stride) * height;
-            Marshal.Copy(bgraData, 0, scan, num);
-            bitmap.UnlockBits(bitmapData);
-            bitmap.Save(filePath, ImageFormat.Png);
-            bitmap.Dispose();
+            using (Bitmap bitmap = new Bitmap(width, height, PixelFormat.Format32bppArgb))
+            {
+                Rectangle rect = new Rectangle(0, 0, width, height);
+                BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.WriteOnly, bitmap.PixelFormat);
+                IntPtr scan = bitmapData.Scan0;
+                int num = System.Math.Abs(bitmapData.Stride) * height;
+                Marshal.Copy(bgraData, 0, scan, num);
+                bitmap.UnlockBits(bitmapData);
+                bitmap.Save(filePath, ImageFormat.Png);
+            }
         }
     }
 }
