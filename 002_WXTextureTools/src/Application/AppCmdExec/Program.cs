@@ -35,7 +35,7 @@ namespace WXTextureTools.Application.AppCmdExec
                     UnityBridgeHandler.dataDir = dataDir;
                     GlobalConfig.LoadConfig(dataDir);
                     string logDir = dataDir + CONST.DS + "log";
-                    DataClear.TODO(logDir);
+                    DataClear.DeleteOldFiles(logDir);
                     WXLogger.init(logDir);
                 }
 

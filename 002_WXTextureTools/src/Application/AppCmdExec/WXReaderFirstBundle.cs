@@ -79,15 +79,15 @@ namespace WXTextureTools.Application.AppCmdExec
             {
                 List<TextStruct> textList = new List<TextStruct>();
 
-                List<TextStruct> t1 = resTextInfos.getTextInfo();
-                List<TextStruct> t2 = u3dTextInfos.getTextInfo();
+                List<TextStruct> resTextures = resTextInfos.getTextInfo();
+                List<TextStruct> u3dTextures = u3dTextInfos.getTextInfo();
 
-                foreach (var v in t1)
+                foreach (var v in resTextures)
                 {
                     textList.Add(v);
                 }
 
-                foreach (var v in t2)
+                foreach (var v in u3dTextures)
                 {
                     textList.Add(v);
                 }

@@ -113,8 +113,8 @@ namespace WXTextureTools.Application.AppCmdExec
                 {
                     throw new WXException("-sourcePath [" + sourcePath + "] is not exists!");
                 }
-                FileInfo dicentoryInfo = new FileInfo(sourcePath);
-                filename = dicentoryInfo.Name;
+                FileInfo sourceFileInfo = new FileInfo(sourcePath);
+                filename = sourceFileInfo.Name;
             }
 
             if (sourcePath == null && sourceDir == null)

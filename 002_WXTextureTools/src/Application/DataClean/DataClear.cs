@@ -9,16 +9,16 @@ namespace WXTextureTools.Application.DataClean
 {
     class DataClear
     {
-        public static void TODO(string dataDir) {
+        public static void DeleteOldFiles(string dir) {
             DateTime now = System.DateTime.Now;
             Random r = new Random((int)now.Ticks);
             if (r.NextDouble() > 0.5) {
                 return;
             }
-            if (!Directory.Exists(dataDir)) {
+            if (!Directory.Exists(dir)) {
                 return;
             }
-            List<string> fileList = Utils.ScanDirFiles(dataDir);
+            List<string> fileList = Utils.ScanDirFiles(dir);
             now = System.DateTime.Now;
             DateTime date = now.AddDays(-3);
             foreach (string file in fileList)
@@ -32,7 +32,7 @@ namespace WXTextureTools.Application.DataClean
                     }
                 }
             }
-            Utils.DeleteEmptyDir(dataDir);
+            Utils.DeleteEmptyDir(dir);
         }
     }
 }

@@ -84,15 +84,15 @@ namespace WXTextureTools.Application.Ignore
             {
                 return;
             }
-            string text = "";
+            string content = "";
             using (FileStream fileStream = new FileStream(this.ignoreFilePath, FileMode.Open, FileAccess.Read))
             {
                 using (StreamReader streamReader = new StreamReader(fileStream))
                 {
-                    text = streamReader.ReadToEnd();
+                    content = streamReader.ReadToEnd();
                 }
             }
-            string[] array = text.Split(new char[]
+            string[] rows = content.Split(new char[]
             {
                 '\r',
                 '\n'
@@ -101,48 +101,48 @@ namespace WXTextureTools.Application.Ignore
             this.noneIgnore.Clear();
             this.textIgnore.Clear();
             this.textNoneIgnore.Clear();
-            for (int i = 0; i < array.Length; i++)
+            for (int i = 0; i < rows.Length; i++)
             {
-                string text2 = array[i];
-                if (!string.IsNullOrWhiteSpace(text2))
+                string row = rows[i];
+                if (!string.IsNullOrWhiteSpace(row))
                 {
-                    bool flag = false;
-                    if (text2.Length > 1 && text2[0] == '@')
+                    bool isTextureRule = false;
+                    if (row.Length > 1 && row[0] == '@')
                     {
-                        flag = true;
-                        text2 = text2.Substring(1);
+                        isTextureRule = true;
+                        row = row.Substring(1);
                     }
-                    if (text2.Length > 0 && text2[0] == '!')
+                    if (row.Length > 0 && row[0] == '!')
                     {
-                        if (text2.Equals("!#"))
+                        if (row.Equals("!#"))
                         {
                             this.dealFirstBundle = true;
                         }
                         else
                         {
-                            if (flag)
+                            if (isTextureRule)
                             {
-                                this.textNoneIgnore.Add(text2.Substring(1));
+                                this.textNoneIgnore.Add(row.Substring(1));
                             }
                             else
                             {
-                                this.noneIgnore.Add(text2.Substring(1));
+                                this.noneIgnore.Add(row.Substring(1));
                             }
                         }
                     }
-                    else if (text2.Equals("#"))          // 不处理一包，仅仅处理敏感图资源
+                    else if (row.Equals("#"))          // 不处理一包，仅仅处理敏感图资源
                     {
                         this.dealFirstBundle = false;
                     }
                     else
                     {
-                        if (flag)
+                        if (isTextureRule)
                         {
-                            this.textIgnore.Add(text2);
+                            this.textIgnore.Add(row);
                         }
                         else
                         {
-                            this.ignore.Add(text2);
+                            this.ignore.Add(row);
                         }
                     }
                 }

@@ -34,13 +34,13 @@ namespace WXTextureTools.Application.Options
 
         private void parseRow(string row)
         {
-            int num = row.IndexOf("=");
-            if (num <= 0 || num >= row.Length - 1)
+            int index = row.IndexOf("=");
+            if (index <= 0 || index >= row.Length - 1)
             {
                 return;
             }
-            string key = row.Substring(0, num);
-            string value = row.Substring(num + 1, row.Length - num - 1);
+            string key = row.Substring(0, index);
+            string value = row.Substring(index + 1, row.Length - index - 1);
             this.configs[key] = value;
         }
 

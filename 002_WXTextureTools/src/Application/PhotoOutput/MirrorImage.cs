@@ -48,21 +48,21 @@ namespace WXTextureTools.Application.PhotoOutput
             oriBitmap.Dispose();
 
             Pixel[,] pixel2DData = MirrorImage.Bgra32ToPixel2D(bgraData, width, height);
-            byte[] bopArr = new byte[width * height * 4];
+            byte[] mirroredBgra = new byte[width * height * 4];
             int c = 0;
             for (int r = 0; r < height; r++)
             {
                 for (int l = 0; l < width; l++)
                 {
                     var mirrorRow = height - r - 1;
-                    bopArr[c++] = pixel2DData[l, mirrorRow].B;
-                    bopArr[c++] = pixel2DData[l, mirrorRow].G;
-                    bopArr[c++] = pixel2DData[l, mirrorRow].R;
-                    bopArr[c++] = pixel2DData[l, mirrorRow].A;
+                    mirroredBgra[c++] = pixel2DData[l, mirrorRow].B;
+                    mirroredBgra[c++] = pixel2DData[l, mirrorRow].G;
+                    mirroredBgra[c++] = pixel2DData[l, mirrorRow].R;
+                    mirroredBgra[c++] = pixel2DData[l, mirrorRow].A;
                 }
             }
 
-            var photoHandler = new PhotoOutHandler(bopArr, width, height);
+            var photoHandler = new PhotoOutHandler(mirroredBgra, width, height);
             photoHandler.writeDisk(outPath);
 
         }

@@ -32,25 +32,25 @@ namespace WXTextureTools.Application.PhotoOutput
 
         public static PhotoOutHandler SRGBToLinear(PhotoOutHandler h)
         {
-            byte[] array = h.rawData;
-            byte[] array2 = new byte[array.Length];
-            for (int i = 0; i < array2.Length; i++)
+            byte[] srgbData = h.rawData;
+            byte[] linearData = new byte[srgbData.Length];
+            for (int i = 0; i < linearData.Length; i++)
             {
                 //* BGRA 的第4字节为透明度，不做转换
-                array2[i] = i % 4 == 3 ? array[i] : PhotoOutHandler.SRGBToLinearCal(array[i]);
+                linearData[i] = i % 4 == 3 ? srgbData[i] : PhotoOutHandler.SRGBToLinearCal(srgbData[i]);
             }
-            return new PhotoOutHandler(array2, h.width, h.height);
+            return new PhotoOutHandler(linearData, h.width, h.height);
         }
 
         private static byte SRGBToLinearCal(byte c0)
         {
-            double num = (double)c0 / 255.0;
+            double srgb = c0 / 255.0;
             // 参照Unity代码：Texture2D.SRGBToLinear
-            if (num < 0.04045)
+            if (srgb < 0.04045)
             {
-                return Convert.ToByte(num * 0.0773993808 * 255.0);
+                return Convert.ToByte(srgb * 0.0773993808 * 255.0);
             }
-            return Convert.ToByte(Math.Pow(num * 0.9478672986 + 0.0521327014, 2.4) * 255.0);
+            return Convert.ToByte(Math.Pow(srgb * 0.9478672986 + 0.0521327014, 2.4) * 255.0);
         }
 
         private static void SaveBgra32ToPng(byte[] bgraData, int width, int height, string filePath)
@@ -60,8 +60,8 @@ namespace WXTextureTools.Application.PhotoOutput
                 Rectangle rect = new Rectangle(0, 0, width, height);
                 BitmapData bitmapData = bitmap.LockBits(rect, ImageLockMode.WriteOnly, bitmap.PixelFormat);
                 IntPtr scan = bitmapData.Scan0;
-                int num = System.Math.Abs(bitmapData.Stride) * height;
-                Marshal.Copy(bgraData, 0, scan, num);
+                int length = System.Math.Abs(bitmapData.Stride) * height;
+                Marshal.Copy(bgraData, 0, scan, length);
                 bitmap.UnlockBits(bitmapData);
                 bitmap.Save(filePath, ImageFormat.Png);
             }

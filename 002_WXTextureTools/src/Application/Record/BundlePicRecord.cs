@@ -61,27 +61,27 @@ namespace WXTextureTools.Application.Record
         private void readAllRecord()
         {
             this.filesHashMap.Clear();
-            string text = "";
+            string json = "";
             using (FileStream fileStream = new FileStream(this.dealsFileRecordPath, FileMode.Open, FileAccess.Read))
             {
                 using (StreamReader streamReader = new StreamReader(fileStream))
                 {
-                    text = streamReader.ReadToEnd();
+                    json = streamReader.ReadToEnd();
                 }
             }
             WXLogger.log(new object[]
             {
                 "BundlePicRecord readAllRecord",
-                text
+                json
             });
             try
             {
-                JSON_DealsFileRecord jSON_DealsFileRecord = JsonMapper.ToObject<JSON_DealsFileRecord>(text);
-                if (jSON_DealsFileRecord != null)
+                JSON_DealsFileRecord record = JsonMapper.ToObject<JSON_DealsFileRecord>(json);
+                if (record != null)
                 {
-                    foreach (JSON_DealsFileRecordFileInfo current in jSON_DealsFileRecord.files)
+                    foreach (JSON_DealsFileRecordFileInfo fileInfo in record.files)
                     {
-                        this.filesHashMap.Add(current.path, current);
+                        this.filesHashMap.Add(fileInfo.path, fileInfo);
                     }
                 }
             }
@@ -93,14 +93,14 @@ namespace WXTextureTools.Application.Record
         public string[] findTextInSomeBundles(string text)
         {
             List<string> list = new List<string>();
-            foreach (KeyValuePair<string, JSON_DealsFileRecordFileInfo> current in this.filesHashMap)
+            foreach (KeyValuePair<string, JSON_DealsFileRecordFileInfo> entry in this.filesHashMap)
             {
-                foreach (JSON_DealsFileTextureInfo current2 in current.Value.textures)
+                foreach (JSON_DealsFileTextureInfo texture in entry.Value.textures)
                 {
-                    string text2 = WebUtility.UrlDecode(current2.name);
-                    if (text2 == text)
+                    string decodedName = WebUtility.UrlDecode(texture.name);
+                    if (decodedName == text)
                     {
-                        list.Add(current.Value.path);
+                        list.Add(entry.Value.path);
                         break;
                     }
                 }
@@ -124,26 +124,26 @@ namespace WXTextureTools.Application.Record
 
         public void save()
         {
-            JSON_DealsFileRecord jSON_DealsFileRecord = new JSON_DealsFileRecord
+            JSON_DealsFileRecord record = new JSON_DealsFileRecord
             {
                 timestamp = 0,
                 files = new List<JSON_DealsFileRecordFileInfo>()
             };
-            foreach (KeyValuePair<string, JSON_DealsFileRecordFileInfo> current in this.filesHashMap)
+            foreach (KeyValuePair<string, JSON_DealsFileRecordFileInfo> entry in this.filesHashMap)
             {
-                jSON_DealsFileRecord.files.Add(current.Value);
+                record.files.Add(entry.Value);
             }
-            string text = JsonMapper.ToJson(jSON_DealsFileRecord);
+            string json = JsonMapper.ToJson(record);
             WXLogger.log(new object[]
             {
                 "BundlePicRecord save",
-                text
+                json
             });
             using (FileStream fileStream = new FileStream(this.dealsFileRecordPath, FileMode.Create, FileAccess.Write))
             {
                 using (StreamWriter streamWriter = new StreamWriter(fileStream))
                 {
-                    streamWriter.Write(text);
+                    streamWriter.Write(json);
                 }
             }
         }
@@ -151,7 +151,7 @@ namespace WXTextureTools.Application.Record
         public void recordFileDone(AssetBundleText text)
         {
             string originPath = text.getOriginPath();
-            JSON_DealsFileRecordFileInfo jSON_DealsFileRecordFileInfo = new JSON_DealsFileRecordFileInfo
+            JSON_DealsFileRecordFileInfo fileInfo = new JSON_DealsFileRecordFileInfo
             {
                 path = originPath,
                 dstPath = text.getDstPath(),
@@ -160,18 +160,18 @@ namespace WXTextureTools.Application.Record
             };
             if (this.filesHashMap.ContainsKey(originPath))
             {
-                this.filesHashMap[originPath] = jSON_DealsFileRecordFileInfo;
+                this.filesHashMap[originPath] = fileInfo;
             }
             else
             {
-                this.filesHashMap.Add(originPath, jSON_DealsFileRecordFileInfo);
+                this.filesHashMap.Add(originPath, fileInfo);
             }
         }
 
         public void recordFileDone(FirstBundleHandler handler)
         {
             string originPath = handler.getOriginPath();
-            JSON_DealsFileRecordFileInfo jSON_DealsFileRecordFileInfo = new JSON_DealsFileRecordFileInfo
+            JSON_DealsFileRecordFileInfo fileInfo = new JSON_DealsFileRecordFileInfo
             {
                 path = originPath,
                 dstPath = handler.getDstPath(),
@@ -180,11 +180,11 @@ namespace WXTextureTools.Application.Record
             };
             if (this.filesHashMap.ContainsKey(originPath))
             {
-                this.filesHashMap[originPath] = jSON_DealsFileRecordFileInfo;
+                this.filesHashMap[originPath] = fileInfo;
             }
             else
             {
-                this.filesHashMap.Add(originPath, jSON_DealsFileRecordFileInfo);
+                this.filesHashMap.Add(originPath, fileInfo);
             }
         }
 
@@ -194,8 +194,8 @@ namespace WXTextureTools.Application.Record
             {
                 return false;
             }
-            JSON_DealsFileRecordFileInfo jSON_DealsFileRecordFileInfo = this.filesHashMap.ContainsKey(path) ? this.filesHashMap[path] : null;
-            if (jSON_DealsFileRecordFileInfo != null)
+            JSON_DealsFileRecordFileInfo fileInfo = this.filesHashMap.ContainsKey(path) ? this.filesHashMap[path] : null;
+            if (fileInfo != null)
             {
                 if (!System.IO.File.Exists(path))
                 {
@@ -203,7 +203,7 @@ namespace WXTextureTools.Application.Record
                 }
                 byte[] bytes = File.ReadAllBytes(path);
                 string md5Str = Utils.GetMd5Str(bytes);
-                if (jSON_DealsFileRecordFileInfo.md5.Equals(md5Str))
+                if (fileInfo.md5.Equals(md5Str))
                 {
                     return true;
                 }
@@ -214,22 +214,22 @@ namespace WXTextureTools.Application.Record
         public JSON_DealsFileTextureInfo[] loadTextList()
         {
             List<JSON_DealsFileTextureInfo> list = new List<JSON_DealsFileTextureInfo>();
-            foreach (KeyValuePair<string, JSON_DealsFileRecordFileInfo> current in this.filesHashMap)
+            foreach (KeyValuePair<string, JSON_DealsFileRecordFileInfo> entry in this.filesHashMap)
             {
-                foreach (JSON_DealsFileTextureInfo current2 in current.Value.textures)
+                foreach (JSON_DealsFileTextureInfo texture in entry.Value.textures)
                 {
-                    bool flag = false;
-                    foreach (JSON_DealsFileTextureInfo current3 in list)
+                    bool found = false;
+                    foreach (JSON_DealsFileTextureInfo listed in list)
                     {
-                        if (current3.name == current2.name)
+                        if (listed.name == texture.name)
                         {
-                            flag = true;
+                            found = true;
                             break;
                         }
                     }
-                    if (!flag)
+                    if (!found)
                     {
-                        list.Add(current2);
+                        list.Add(texture);
                     }
                 }
             }

@@ -51,29 +51,29 @@ namespace WXTextureTools.Application.Record
         private void readAllRecord()
         {
             this.filesHashMap.Clear();
-            string text = "";
+            string json = "";
             using (FileStream fileStream = new FileStream(this.dealsFileRecordPath, FileMode.Open, FileAccess.Read))
             {
                 using (StreamReader streamReader = new StreamReader(fileStream))
                 {
-                    text = streamReader.ReadToEnd();
+                    json = streamReader.ReadToEnd();
                 }
             }
             WXLogger.log(new object[]
             {
                 "TextureConvertRecord readAllRecord",
-                text
+                json
             });
             try
             {
-                JSON_TextFileRecord jSON_TextFileRecord = JsonMapper.ToObject<JSON_TextFileRecord>(text);
-                if (jSON_TextFileRecord != null)
+                JSON_TextFileRecord record = JsonMapper.ToObject<JSON_TextFileRecord>(json);
+                if (record != null)
                 {
-                    foreach (JSON_TextFileRecordFileInfo current in jSON_TextFileRecord.files)
+                    foreach (JSON_TextFileRecordFileInfo fileInfo in record.files)
                     {
-                        if (!this.filesHashMap.ContainsKey(current.name))
+                        if (!this.filesHashMap.ContainsKey(fileInfo.name))
                         {
-                            this.filesHashMap.Add(current.name, current);
+                            this.filesHashMap.Add(fileInfo.name, fileInfo);
                         }
                     }
                 }
@@ -85,26 +85,26 @@ namespace WXTextureTools.Application.Record
 
         public void save()
         {
-            JSON_TextFileRecord jSON_TextFileRecord = new JSON_TextFileRecord
+            JSON_TextFileRecord record = new JSON_TextFileRecord
             {
                 timestamp = 0,
                 files = new List<JSON_TextFileRecordFileInfo>()
             };
-            foreach (KeyValuePair<string, JSON_TextFileRecordFileInfo> current in this.filesHashMap)
+            foreach (KeyValuePair<string, JSON_TextFileRecordFileInfo> entry in this.filesHashMap)
             {
-                jSON_TextFileRecord.files.Add(current.Value);
+                record.files.Add(entry.Value);
             }
-            string text = JsonMapper.ToJson(jSON_TextFileRecord);
+            string json = JsonMapper.ToJson(record);
             WXLogger.log(new object[]
             {
                 "TextureConvertRecord save",
-                text
+                json
             });
             using (FileStream fileStream = new FileStream(this.dealsFileRecordPath, FileMode.Create, FileAccess.Write))
             {
                 using (StreamWriter streamWriter = new StreamWriter(fileStream))
                 {
-                    streamWriter.Write(text);
+                    streamWriter.Write(json);
                 }
             }
         }

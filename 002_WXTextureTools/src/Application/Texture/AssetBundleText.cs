@@ -163,7 +163,7 @@ namespace WXTextureTools.Application.Texture
                                     byte[] empData = new byte[] { 0b00000000 };
 
                                     tf.SetTextureDataRaw(empData, width, height);
-                                    tf.m_TextureFormat = 34;
+                                    tf.m_TextureFormat = (int)AssetsTools.NET.Texture.TextureFormat.ETC_RGB4;
                                     tf.m_MipMap = false;
                                     tf.m_MipCount = 1;
 
@@ -181,12 +181,12 @@ namespace WXTextureTools.Application.Texture
                                         // 如果相等
                                         if (name.Equals(item.name))
                                         {
-                                            bool bl = false;
+                                            bool isNext = false;
                                             if (pictureData == null || pictureData.Length == 0)
                                             {
-                                                bl = true;
+                                                isNext = true;
                                             }
-                                            if (bl)
+                                            if (isNext)
                                             {
                                                 break;
                                             }
@@ -196,10 +196,10 @@ namespace WXTextureTools.Application.Texture
                                             {
                                                 if (md5Item.Equals(md5))
                                                 {
-                                                    bl = true;
+                                                    isNext = true;
                                                     byte[] empData = new byte[] { 0b00000000 };
                                                     tf.SetTextureDataRaw(empData, width, height);
-                                                    tf.m_TextureFormat = 34;
+                                                    tf.m_TextureFormat = (int)AssetsTools.NET.Texture.TextureFormat.ETC_RGB4;
                                                     tf.m_MipMap = false;
                                                     tf.m_MipCount = 1;
                                                     tf.WriteTo(baseField);
@@ -209,7 +209,7 @@ namespace WXTextureTools.Application.Texture
                                                     WXLogger.log("AssetBundleText slim - 1", item.name);
                                                 }
 
-                                                if (bl)
+                                                if (isNext)
                                                 {
                                                     break;
                                                 }
@@ -395,27 +395,27 @@ namespace WXTextureTools.Application.Texture
                                 fileNameHash = Utils.GetMd5Str(nTextureData).Substring(0, 8);
                             }
 
-                            var tempMd51 = name + "." + fileNameHash;
-                            var tempMd52 = Uri.EscapeUriString(tempMd51);
+                            var pngName = name + "." + fileNameHash;
+                            var uriPngName = Uri.EscapeUriString(pngName);
                             // 引用名长度只用一个字节记录
-                            if ((tempMd52 + limitTypeSuffix).Length > 255)
+                            if ((uriPngName + limitTypeSuffix).Length > 255)
                             {
                                 UnityBridgeHandler.ConsoleMessage("Error: The name of picture [" + name + "] is too long, cannot use Wechat Texture Compressed.");
                                 continue;
                             }
                             if (ignore != null)
                             {
-                                if (ignore.needTextIgnore(tempMd51))
+                                if (ignore.needTextIgnore(pngName))
                                 {
-                                    WXLogger.log("AssetBundleText.export-ignore", tempMd51, true);
+                                    WXLogger.log("AssetBundleText.export-ignore", pngName, true);
                                     continue;
                                 }
-                                WXLogger.log("AssetBundleText.export-ignore", tempMd51, false);
+                                WXLogger.log("AssetBundleText.export-ignore", pngName, false);
                             }
                             else
                             {
                                 string pngDir = String.Format("{0}{1}png{2}{3}", outDir, CONST.DS, CONST.DS, width);
-                                string pngOutPath = pngDir + CONST.DS + tempMd51 + ".png";
+                                string pngOutPath = pngDir + CONST.DS + pngName + ".png";
                                 if (!Directory.Exists(pngDir))
                                 {
                                     Directory.CreateDirectory(pngDir);
@@ -447,7 +447,7 @@ namespace WXTextureTools.Application.Texture
 
                                 texturesInfo.Add(new JSON_DealsFileTextureInfo
                                 {
-                                    name = tempMd52,
+                                    name = uriPngName,
                                     width = width,
                                     height = height,
                                     limittype = limitType,
@@ -455,16 +455,16 @@ namespace WXTextureTools.Application.Texture
                                 });
                             }
 
-                            string newName = tempMd52 + limitTypeSuffix;
+                            string newName = uriPngName + limitTypeSuffix;
                             byte[] limitSizeNameData = new byte[1 + newName.Length];
                             limitSizeNameData[0] = (byte)(newName.Length);
-                            for (int item = 0; item < newName.Length; item++)
+                            for (int index = 0; index < newName.Length; index++)
                             {
-                                limitSizeNameData[item + 1] = (byte)newName[item];
+                                limitSizeNameData[index + 1] = (byte)newName[index];
                             }
 
                             tf.SetTextureDataRaw(limitSizeNameData, width, height);
-                            tf.m_TextureFormat = 34;
+                            tf.m_TextureFormat = (int)AssetsTools.NET.Texture.TextureFormat.ETC_RGB4;
                             tf.m_MipMap = false;
                             tf.m_MipCount = 1;
 
@@ -583,8 +583,7 @@ namespace WXTextureTools.Application.Texture
 
                         Console.WriteLine("图片：" + name);
                         Console.WriteLine(String.Format("w:{0} h:{1}", width, height));
-                        string format = ((AssetsTools.NET.Texture.TextureFormat)tf.m_TextureFormat).ToString();
-                        Console.WriteLine("format: " + format);
+                        Console.WriteLine("format: " + ((AssetsTools.NET.Texture.TextureFormat)tf.m_TextureFormat));
 
 
                         Console.WriteLine("-----------------------------");

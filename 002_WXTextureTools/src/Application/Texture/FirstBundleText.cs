@@ -103,10 +103,10 @@ namespace WXTextureTools.Application.Texture
                         limittype = "1";
                     }
                     //* 使用特殊处理文本
-                    string bSize = GetForceAstcBlockSize();
-                    if (bSize != null)
+                    string forceAstcBlockSize = GetForceAstcBlockSize();
+                    if (forceAstcBlockSize != null)
                     {
-                        blockSize = bSize;
+                        blockSize = forceAstcBlockSize;
                     }
                     else
                     {
@@ -134,18 +134,18 @@ namespace WXTextureTools.Application.Texture
                     {
                         suffix = genASTCSuffix(blockSize, limittype);
                         byte[] suffixArr = Encoding.Default.GetBytes(suffix);
-                        byte[] len = new byte[texData.Length + suffixArr.Length];
-                        Array.ConstrainedCopy(texData, 0, len, 0, texData.Length);
-                        Array.ConstrainedCopy(suffixArr, 0, len, texData.Length, suffixArr.Length);
-                        texture_nameShort = Utils.GetMd5Str(len).Substring(0, 8);
+                        byte[] nTextureData = new byte[texData.Length + suffixArr.Length];
+                        Array.ConstrainedCopy(texData, 0, nTextureData, 0, texData.Length);
+                        Array.ConstrainedCopy(suffixArr, 0, nTextureData, texData.Length, suffixArr.Length);
+                        texture_nameShort = Utils.GetMd5Str(nTextureData).Substring(0, 8);
                     }
                     string pngName = texture_name + "." + texture_nameShort;
                     Log.log(new object[] { "FirstBundleText slim - pngName", pngName, (texData == null) });
                     if (texData != null && fbDel.needDel(pngName))
                     {
                         //* 移除该Texture纹理的数据，和特定格式处理
-                        byte[] value2 = new byte[1];
-                        tex.SetTextureDataRaw(value2, width, height);
+                        byte[] empData = new byte[1];
+                        tex.SetTextureDataRaw(empData, width, height);
                         //* ETC_RGB4
                         tex.m_TextureFormat = (int)TextureFormat.ETC_RGB4;
                         tex.m_MipMap = false;
@@ -182,8 +182,8 @@ namespace WXTextureTools.Application.Texture
                                         {
                                             isNext = true;
                                             //* 移除该Texture纹理的数据，和特定格式处理
-                                            byte[] value2 = new byte[1];
-                                            tex.SetTextureDataRaw(value2, width, height);
+                                            byte[] empData = new byte[1];
+                                            tex.SetTextureDataRaw(empData, width, height);
                                             //* ETC_RGB4
                                             tex.m_TextureFormat = (int)TextureFormat.ETC_RGB4;
                                             tex.m_MipMap = false;
@@ -298,10 +298,10 @@ namespace WXTextureTools.Application.Texture
                     string blockSize = null;    //* "4x4" "5x5" "6x6" "8x8"
 
                     //* 使用特殊处理文本
-                    string bSize = GetForceAstcBlockSize();
-                    if (bSize != null)
+                    string forceAstcBlockSize = GetForceAstcBlockSize();
+                    if (forceAstcBlockSize != null)
                     {
-                        blockSize = bSize;
+                        blockSize = forceAstcBlockSize;
                     }
                     else
                     {
@@ -332,11 +332,11 @@ namespace WXTextureTools.Application.Texture
                     {
                         suffix = genASTCSuffix(blockSize, limittype);
                         byte[] suffixArr = Encoding.Default.GetBytes(suffix);
-                        byte[] len = new byte[texData.Length + suffixArr.Length];
-                        Array.ConstrainedCopy(texData, 0, len, 0, texData.Length);
-                        Array.ConstrainedCopy(suffixArr, 0, len, texData.Length, suffixArr.Length);
+                        byte[] nTextureData = new byte[texData.Length + suffixArr.Length];
+                        Array.ConstrainedCopy(texData, 0, nTextureData, 0, texData.Length);
+                        Array.ConstrainedCopy(suffixArr, 0, nTextureData, texData.Length, suffixArr.Length);
 
-                        md5Name = Utils.GetMd5Str(len).Substring(0, 8);
+                        md5Name = Utils.GetMd5Str(nTextureData).Substring(0, 8);
                     }
 
                     string pngName = name + "." + md5Name;
@@ -393,17 +393,17 @@ namespace WXTextureTools.Application.Texture
                     /// 新建一个指定大小数组
                     /// 数组第一位则为长度
                     /// 写入 Texture2D 字段下的 m_TextureFormat 字段使用
-                    string ablockSizeStr = uriPngName + suffix;
-                    byte[] value = new byte[1 + ablockSizeStr.Length];
-                    value[0] = (byte)ablockSizeStr.Length;
-                    for (int index = 0; index < ablockSizeStr.Length; index++)
+                    string newName = uriPngName + suffix;
+                    byte[] limitSizeNameData = new byte[1 + newName.Length];
+                    limitSizeNameData[0] = (byte)newName.Length;
+                    for (int index = 0; index < newName.Length; index++)
                     {
-                        value[1 + index] = (byte)ablockSizeStr[index];
+                        limitSizeNameData[1 + index] = (byte)newName[index];
                     }
 
 
                     //* 转化为新的纹理图片资源 -  替换原数据做转换操作
-                    tex.SetTextureDataRaw(value, width, height);
+                    tex.SetTextureDataRaw(limitSizeNameData, width, height);
                     //* 强制设定数据格式为 ETC_RGB4
                     tex.m_TextureFormat = (int)TextureFormat.ETC_RGB4;
                     tex.m_MipMap = false;

@@ -15,7 +15,7 @@ namespace WXTextureTools.Application.TextureConvert
         private static int[] TimeoutLevel = new int[] { 1, 2, 5 };
         private static Dictionary<int, int> TimeoutFactor = new Dictionary<int, int>() { { 4096, 200 }, { 2048, 80 }, { 1024, 70 }, { 512, 60 }, { 256, 40 } };
         //* 求值因子
-        private int fa = 30;
+        private int factor = 30;
         //* 当前转化超时时间 - 秒
         private int outtime = 30;
 
@@ -25,11 +25,11 @@ namespace WXTextureTools.Application.TextureConvert
             {
                 if (width>= item.Key)
                 {
-                    fa = TimeoutFactor[item.Key];
+                    factor = TimeoutFactor[item.Key];
                     return;
                 }
             }
-            fa = 30;
+            factor = 30;
         }
 
 
@@ -39,8 +39,8 @@ namespace WXTextureTools.Application.TextureConvert
             //* 多超时等级执行，最多执行3次
             for (int index = 0; index < TimeoutLevel.Length; index++)
             {
-                outtime = TimeoutLevel[index] * fa;
-                Log.log(new object[] { "ConvertCmdBase.run - outtime", TimeoutLevel[index], fa, outtime });
+                outtime = TimeoutLevel[index] * factor;
+                Log.log(new object[] { "ConvertCmdBase.run - outtime", TimeoutLevel[index], factor, outtime });
 
                 result = runCmd();
                 Log.log(new object[] { "ConvertCmdBase.run - res", result });
@@ -73,8 +73,8 @@ namespace WXTextureTools.Application.TextureConvert
                 {
                     string _item = _str;
                     //*check 带有空格转化
-                    bool _inGo = _item.IndexOf(" ") != -1;
-                    if (_inGo)
+                    bool hasSpace = _item.IndexOf(" ") != -1;
+                    if (hasSpace)
                     {
                         _item = " \"" + _item + "\" ";
                     }
