@@ -204,9 +204,7 @@ namespace QGMiniGameCore
                 Uri uri = new Uri(url);
                 int port = uri.Port;
 
-                string command = "";
-
-                command = $"lsof -i :{port} -t | xargs -r kill -9";
+                string command = $"lsof -i :{port} -t | xargs -r kill -9";
 
                 commandHelper.RunCmd(command);
             }
@@ -216,20 +214,20 @@ namespace QGMiniGameCore
             }
         }
 
-        public string GetUrlFromLog(string str)
+        public string GetUrlFromLog(string log)
         {
             string url = "";
 
-            if (string.IsNullOrEmpty(str))
+            if (string.IsNullOrEmpty(log))
             {
                 return url;
             }
 
-            if (str.Contains("http://"))
+            if (log.Contains("http://"))
             {
                 // 定义正则表达式，匹配 IP 地址和端口
                 var regex = new System.Text.RegularExpressions.Regex(@"(https?:\/\/)?((?:\d{1,3}\.){3}\d{1,3})(:\d{1,5})([\/\w\.-]*)*\/?", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                var match = regex.Match(str);
+                var match = regex.Match(log);
                 if (match.Success)
                 {
                     url = match.Value;

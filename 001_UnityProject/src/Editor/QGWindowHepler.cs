@@ -405,7 +405,6 @@ namespace QGMiniGameCore
 
         void DoBuildInternal(Action<string> onError, Action onRpk, bool onlyRpk, bool showInExplorer=false) {
             QGLog.Log("DoBuildInternal");
-            // update
             OnConfigUpdate();
             QGGameTools.SaveEditorConfigLocal(qgConfig);
 
@@ -569,8 +568,7 @@ namespace QGMiniGameCore
                 Path.Combine("src", "game.js"),
                 Path.Combine("engine", "unity-namespace.js")
             };
-            string dir = qgConfig.GetVivoWebGlPath();
-            ReplaceFileContent(dir, replaceFileList.ToArray(), replaceList);
+            ReplaceFileContent(qgConfig.GetVivoWebGlPath(), replaceFileList.ToArray(), replaceList);
         }
 
         private void ReplaceFileContent(string dir, string[] files, ReplaceRule[] replaceList)
@@ -580,15 +578,15 @@ namespace QGMiniGameCore
                 for (int i = 0; i < files.Length; i++) {
                     string path = Path.Combine(dir, files[i]);
                     QGLog.Log($"ReplaceFileContent ing {path}, {replaceList.Length}");
-                    string str2 = File.ReadAllText(path, System.Text.Encoding.UTF8);
+                    string content = File.ReadAllText(path, System.Text.Encoding.UTF8);
                     for (int j = 0; j < replaceList.Length; j++) {
                         ReplaceRule replace = replaceList[j];
-                        if (str2.Contains(replace.oldStr)) {
+                        if (content.Contains(replace.oldStr)) {
                             QGLog.Log($"ReplaceFileContent Contains {replace.oldStr}");
                         }
-                        str2 = str2.Replace(replace.oldStr, replace.newStr);
+                        content = content.Replace(replace.oldStr, replace.newStr);
                     }
-                    File.WriteAllText(path, str2, new System.Text.UTF8Encoding(false));
+                    File.WriteAllText(path, content, new System.Text.UTF8Encoding(false));
                 }
             }
             QGLog.Log("ReplaceFileContent end");
@@ -596,8 +594,7 @@ namespace QGMiniGameCore
 
         public static string GetColorSpace()
         {
-            ColorSpace colorSpace = PlayerSettings.colorSpace;
-            switch (colorSpace)
+            switch (PlayerSettings.colorSpace)
             {
                 case ColorSpace.Uninitialized:
                     return nameof(ColorSpace.Uninitialized);

@@ -27,10 +27,10 @@ namespace QGMiniGameCore
 
         public static void ShowConfigWindow()
         {
-            qGSDKEditorWindow = (QGSDKEditorWindow)EditorWindow.GetWindow<QGSDKEditorWindow>("统一SDK配置");
+            qGSDKEditorWindow = EditorWindow.GetWindow<QGSDKEditorWindow>("统一SDK配置");
             if (qGSDKEditorWindow == null)
             {
-                qGSDKEditorWindow = (QGSDKEditorWindow)EditorWindow.GetWindow<QGSDKEditorWindow>("统一SDK配置");
+                qGSDKEditorWindow = EditorWindow.GetWindow<QGSDKEditorWindow>("统一SDK配置");
             }
             else
             {
@@ -115,10 +115,10 @@ namespace QGMiniGameCore
             {
                 GUILayout.Label(new GUIContent(label, help), GUILayout.Width(140f));
             }
-            var temp = GUILayout.TextField(input, GUILayout.MaxWidth(EditorGUIUtility.currentViewWidth - 195));
-            if (temp != input)
+            var newValue = GUILayout.TextField(input, GUILayout.MaxWidth(EditorGUIUtility.currentViewWidth - 195));
+            if (newValue != input)
             {
-                input = temp;
+                input = newValue;
                 saveSdkConfig();
             }
             GUILayout.EndHorizontal();
@@ -153,10 +153,10 @@ namespace QGMiniGameCore
                     EditorGUILayout.BeginHorizontal();
                     EditorGUILayout.LabelField(string.Empty, GUILayout.Width(10f));
                     GUILayout.Label($"id {i + 1}", GUILayout.Width(30f));
-                    var t = EditorGUILayout.TextField(adConfigs[adType][$"id{i + 1}"]);
-                    if (t != adConfigs[adType][$"id{i + 1}"])
+                    var adId = EditorGUILayout.TextField(adConfigs[adType][$"id{i + 1}"]);
+                    if (adId != adConfigs[adType][$"id{i + 1}"])
                     {
-                        adConfigs[adType][$"id{i + 1}"] = t;
+                        adConfigs[adType][$"id{i + 1}"] = adId;
                         saveSdkConfig();
                     }
                     EditorGUILayout.LabelField(string.Empty, GUILayout.Width(5f));
@@ -207,8 +207,7 @@ namespace QGMiniGameCore
             {
                 Directory.CreateDirectory(directoryPath);
             }
-            string editorConfig = JsonMapper.ToJson(sdkConfig);
-            File.WriteAllText(filePath, editorConfig);
+            File.WriteAllText(filePath, JsonMapper.ToJson(sdkConfig));
             Debug.Log($"saveSdkConfig success: {filePath}");
         }
 
